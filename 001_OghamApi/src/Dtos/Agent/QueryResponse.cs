@@ -1,0 +1,33 @@
+namespace Ogham.Api.Dtos.Agent;
+
+/// <summary>
+/// Response from query-insights with ranked results.
+/// </summary>
+public sealed class QueryResponse
+{
+    /// <summary>
+    /// Never null. An empty list means no insight matched.
+    /// </summary>
+    public List<InsightMatchDto> Insights { get; set; } = new();
+
+    /// <summary>
+    /// Past episodes that never had an outcome reported back, letting the
+    /// calling agent recognize a gap in the feedback loop.
+    /// </summary>
+    public List<PendingOutcomeDto> PendingOutcomes { get; set; } = new();
+}
+
+/// <summary>
+/// An episode that still needs outcome feedback.
+/// </summary>
+public sealed class PendingOutcomeDto
+{
+    /// <summary>
+    /// Identifies the episode whose outcome can still be reported through the update-outcome
+    /// request.
+    /// </summary>
+    public Guid EpisodeId { get; set; }
+    public string Situation { get; set; } = string.Empty;
+    public string DecisionChosenOption { get; set; } = string.Empty;
+    public DateTime CreatedAt { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Ogham.Application.Results;
+
+/// <summary>
+/// EpisodeCount is the number of episodes carrying this tag.
+/// </summary>
+public record TagUsage(string Tag, int EpisodeCount);
