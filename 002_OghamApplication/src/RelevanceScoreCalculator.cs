@@ -26,9 +26,9 @@ public static class RelevanceScoreCalculator
             adjustment += f.Rating switch
             {
                 Domain.Enums.UsageFeedbackRating.Helpful => 0.05f,
-                Domain.Enums.UsageFeedbackRating.Neutral => 0f,
-                Domain.Enums.UsageFeedbackRating.Unhelpful => -0.05f,
-                Domain.Enums.UsageFeedbackRating.Incorrect => -0.1f,
+                Domain.Enums.UsageFeedbackRating.Partial => 0f,
+                Domain.Enums.UsageFeedbackRating.NotRelevant => -0.05f,
+                Domain.Enums.UsageFeedbackRating.Counterproductive => -0.1f,
                 _ => 0f,
             };
         // Usage fills only the gap that recency leaves. For example, recency 0.5 and usage 0.4

@@ -18,7 +18,7 @@ public static class Scoring
     public static float EpisodeQuality(OutcomeResult? outcome) => outcome switch
     {
         OutcomeResult.Success => 1.0f,
-        OutcomeResult.PartialSuccess => 0.6f,
+        OutcomeResult.Partial => 0.6f,
         OutcomeResult.Failure => 0.2f,
         _ => 0.5f,
     };

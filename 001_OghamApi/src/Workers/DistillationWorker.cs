@@ -102,7 +102,7 @@ public sealed class DistillationWorker : BackgroundService
                 await distillationService.DistillAsync(episode, ct);
                 sw.Stop();
 
-                episode.DistillationStatus = DistillationStatus.Completed;
+                episode.DistillationStatus = DistillationStatus.Done;
                 await db.SaveChangesAsync(ct);
 
                 _logger.LogInformation("Distilled episode {EpisodeId} → insight(s) in {ElapsedMs}ms",

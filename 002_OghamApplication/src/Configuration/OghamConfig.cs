@@ -121,7 +121,7 @@ public sealed class QueryConfig
     public int DefaultLimit { get; set; } = 5;
     public int MaxLimit { get; set; } = 25;
     public float DefaultMinEffectiveScore { get; set; } = 0.5f;
-    public List<string> DefaultStatus { get; set; } = ["Active"];
+    public List<string> DefaultStatus { get; set; } = ["Validated"];
     public float SemanticSimilarityThreshold { get; set; } = 0.35f;
     public float SemanticWeight { get; set; } = 0.6f;
     public float LexicalWeight { get; set; } = 0.3f;

@@ -80,18 +80,18 @@ public sealed class ContributorScoreService : IContributorScoreService
 
             summaries.Add(new ContributorSummary(
                 PatId: pat.Id,
-                Name: pat.Name,
+                PatName: pat.Name,
                 LastClientSystemName: lastClient,
-                EpisodesCount: stats.EpisodesCount,
-                OutcomesCount: stats.OutcomesCount,
-                InsightsUsedHelpfulCount: stats.InsightsUsedHelpfulCount,
-                InsightsUsefulCount: stats.InsightsUsefulCount,
+                EpisodeCount: stats.EpisodesCount,
+                CompleteEpisodeCount: stats.OutcomesCount,
+                OutcomeCount: stats.InsightsUsedHelpfulCount,
+                FeedbackCount: stats.InsightsUsefulCount,
                 QueryCount: stats.QueryCount,
-                QueryWithoutFeedback: stats.QueryWithoutFeedback,
-                EnrichmentRate: enrichmentRate,
+                QueriesWithoutFeedback: stats.QueryWithoutFeedback,
+                FeedbackRate: enrichmentRate,
                 ContributorScore: score,
                 FairUseApplies: pat.FairUseApplies,
-                Status: status,
+                CurrentStatus: status,
                 LastUsedAt: pat.LastUsedAt
             ));
         }

@@ -80,9 +80,9 @@ public sealed class DistillationService : IDistillationService
 
         episode.Embedding = embedding;
 
-        // Only episodes still Unassessed go on to produce insights; any other quality just stores
+        // Only Complete episodes go on to produce insights; any other quality just stores
         // the new embedding.
-        if (episode.Quality != EpisodeQuality.Unassessed)
+        if (episode.Quality != EpisodeQuality.Complete)
         {
             await _db.SaveChangesAsync(ct);
             return;
@@ -100,7 +100,7 @@ public sealed class DistillationService : IDistillationService
             .Include(i => i.InsightTags)
                 .ThenInclude(it => it.Tag)
             .Include(i => i.UsageFeedbacks)
-            .Where(i => i.Status != InsightStatus.Archived);
+            .Where(i => i.Status != InsightStatus.Invalidated);
 
         // The episode's own vector is tested first, so a known situation never costs a text-model
         // call; the limit of 1 takes only the best match.
@@ -135,7 +135,7 @@ public sealed class DistillationService : IDistillationService
             {
                 Id = Guid.NewGuid(),
                 InsightId = existingInsight.Id,
-                Action = AuditAction.Edited,
+                Action = AuditAction.EpisodeAdded,
                 Actor = "system",
                 Comment = $"Episode {episode.Id} confirmed this insight.",
                 OccurredAt = DateTime.UtcNow,
@@ -185,7 +185,7 @@ public sealed class DistillationService : IDistillationService
             Keywords = parsed.Keywords,
             Confidence = 0.3f,
             RelevanceScore = 1.0f,
-            Status = InsightStatus.Draft,
+            Status = InsightStatus.Proposed,
             AccessCount = 0,
             CreatedAt = DateTime.UtcNow,
         };
@@ -223,7 +223,7 @@ public sealed class DistillationService : IDistillationService
                 {
                     Id = Guid.NewGuid(),
                     InsightId = existing.Id,
-                    Action = AuditAction.Edited,
+                    Action = AuditAction.EpisodeAdded,
                     Actor = "system",
                     Comment = $"Episode {episode.Id} merged into existing insight after post-generation deduplication.",
                     OccurredAt = DateTime.UtcNow,

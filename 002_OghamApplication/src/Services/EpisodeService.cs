@@ -43,7 +43,7 @@ public sealed class EpisodeService : IEpisodeService
             DebateTrace = command.DebateTrace,
             PatId = command.PatId,
             Quality = quality,
-            DistillationStatus = DistillationStatus.NotSent,
+            DistillationStatus = DistillationStatus.Pending,
             CreatedAt = DateTime.UtcNow
         };
 
@@ -175,7 +175,7 @@ public sealed class EpisodeService : IEpisodeService
         episode.EscalationType = command.EscalationType;
 
         if (changed)
-            episode.DistillationStatus = DistillationStatus.NotSent;
+            episode.DistillationStatus = DistillationStatus.Pending;
 
         // All existing links are removed and rebuilt from the command, so an empty tag list leaves
         // the episode with no tags.
@@ -193,7 +193,7 @@ public sealed class EpisodeService : IEpisodeService
             && !string.IsNullOrWhiteSpace(episode.Situation)
             && !string.IsNullOrWhiteSpace(episode.DecisionChosenOption)
             && !string.IsNullOrWhiteSpace(episode.DecisionReasoning);
-        episode.Quality = hasEnoughContent ? EpisodeQuality.Complete : EpisodeQuality.Partial;
+        episode.Quality = hasEnoughContent ? EpisodeQuality.Complete : EpisodeQuality.Incomplete;
 
         await _db.SaveChangesAsync(ct);
         return episode;
@@ -265,7 +265,7 @@ public sealed class EpisodeService : IEpisodeService
             string.IsNullOrWhiteSpace(cmd.DecisionChosenOption) ||
             string.IsNullOrWhiteSpace(cmd.DecisionReasoning) ||
             tagCount <= 0)
-            return EpisodeQuality.Partial;
+            return EpisodeQuality.Incomplete;
 
         return EpisodeQuality.Complete;
     }

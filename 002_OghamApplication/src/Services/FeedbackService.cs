@@ -48,9 +48,9 @@ public sealed class FeedbackService : IFeedbackService
         float confidenceAdjustment = command.Rating switch
         {
             UsageFeedbackRating.Helpful => 0.02f,
-            UsageFeedbackRating.Neutral => 0.00f,
+            UsageFeedbackRating.Partial => 0.00f,
             UsageFeedbackRating.NotRelevant => -0.02f,
-            UsageFeedbackRating.Outdated => -0.05f,
+            UsageFeedbackRating.Counterproductive => -0.05f,
             _ => 0f
         };
 
@@ -69,7 +69,7 @@ public sealed class FeedbackService : IFeedbackService
         {
             Id = Guid.NewGuid(),
             InsightId = insightId,
-            Action = AuditAction.FeedbackSubmitted,
+            Action = AuditAction.FeedbackReceived,
             Actor = command.ClientSystemName ?? "anonymous",
             Comment = command.Comment,
             OccurredAt = DateTime.UtcNow

@@ -55,11 +55,11 @@ public sealed class GraphDataService : IGraphDataService
                 Id: id,
                 Type: "insight",
                 Label: Shorten(insight.SituationPattern),
-                RelevanceScore: relevance,
+                Score: relevance,
                 Category: insight.Category.ToString(),
                 Status: insight.Status.ToString(),
                 Tags: insight.Tags,
-                QualityScore: insight.EffectiveScore));
+                Quality: insight.EffectiveScore));
 
             // The combined relevance is used as the edge weight. The raw semantic and lexical
             // scores are kept alongside it so they can be shown.
@@ -79,9 +79,9 @@ public sealed class GraphDataService : IGraphDataService
                     Id: id,
                     Type: "episode",
                     Label: Shorten(ep.Situation),
-                    RelevanceScore: ep.RelevanceScore,
+                    Score: ep.RelevanceScore,
                     Tags: ep.Tags,
-                    QualityScore: ep.QualityScore));
+                    Quality: ep.QualityScore));
 
                 edges.Add(new GraphEdge(queryNodeId, id, "relevance", ep.RelevanceScore, ep.Similarity, ep.LexicalScore));
 
@@ -364,7 +364,7 @@ public sealed class GraphDataService : IGraphDataService
                 Id: "tag:" + tag,
                 Type: "tag",
                 Label: tag,
-                TagUsageCount: count));
+                Count: count));
         }
 
         // Every collected pair becomes an edge, and its source node is always one that has already

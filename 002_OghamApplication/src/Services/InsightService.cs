@@ -20,7 +20,7 @@ public sealed class InsightService : IInsightService
         _config = config;
     }
 
-    public async Task<(List<Insight> Items, int TotalCount)> ListAsync(InsightListFilter filter, CancellationToken ct = default)
+    public async Task<(List<Insight> Items, int Total)> ListAsync(InsightListFilter filter, CancellationToken ct = default)
     {
         var query = _db.Insights
             .Include(i => i.InsightTags).ThenInclude(it => it.Tag)
@@ -77,7 +77,7 @@ public sealed class InsightService : IInsightService
             Recommendation = command.Recommendation,
             Confidence = Math.Clamp(command.Confidence, 0f, 1f),
             RelevanceScore = 1f,
-            Status = InsightStatus.Active,
+            Status = InsightStatus.Validated,
             AccessCount = 0,
             CreatedAt = DateTime.UtcNow
         };
@@ -130,7 +130,7 @@ public sealed class InsightService : IInsightService
 
         // Validation always makes the insight Active before the score is recomputed, so it can
         // drop straight to Fading again in the same call if the new score is below the threshold.
-        insight.Status = InsightStatus.Active;
+        insight.Status = InsightStatus.Validated;
         // Each validation raises confidence by 0.15 and caps it at 1, so an insight at 0.9 ends at
         // 1.0, not 1.05.
         insight.Confidence = Math.Clamp(insight.Confidence + 0.15f, 0f, 1f);
@@ -195,10 +195,10 @@ public sealed class InsightService : IInsightService
         // Only Active and Fading move between each other here; Draft and Invalidated keep their
         // status whatever the score. A score exactly at the threshold counts as Active, so an
         // insight that drops below it and comes back up to it returns to Active.
-        if (insight.Status == InsightStatus.Active && insight.RelevanceScore < _config.Decay.FadingThreshold)
+        if (insight.Status == InsightStatus.Validated && insight.RelevanceScore < _config.Decay.FadingThreshold)
             insight.Status = InsightStatus.Fading;
         else if (insight.Status == InsightStatus.Fading && insight.RelevanceScore >= _config.Decay.FadingThreshold)
-            insight.Status = InsightStatus.Active;
+            insight.Status = InsightStatus.Validated;
     }
 
     public async Task<StatsResult> GetStatsAsync(CancellationToken ct = default)
@@ -213,8 +213,8 @@ public sealed class InsightService : IInsightService
         // The total is the sum of all status groups, so it also counts any status that is not
         // broken out below.
         var totalInsights = statusCounts.Sum(x => x.Count);
-        var draft = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Draft)?.Count ?? 0;
-        var active = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Active)?.Count ?? 0;
+        var draft = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Proposed)?.Count ?? 0;
+        var active = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Validated)?.Count ?? 0;
         var fading = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Fading)?.Count ?? 0;
         var invalidated = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Invalidated)?.Count ?? 0;
 

@@ -45,7 +45,7 @@ public sealed class PatService : IPatService
     /// Generate a new PAT. Returns both the entity and the plain-text key.
     /// The plain-text key is NEVER stored; only its SHA-256 hash is persisted.
     /// </summary>
-    public async Task<(PersonalAccessToken Pat, string PlainKey)> CreateAsync(
+    public async Task<(PersonalAccessToken Token, string RawKey)> CreateAsync(
         CreatePatCommand command,
         CancellationToken ct = default)
     {

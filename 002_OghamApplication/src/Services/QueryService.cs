@@ -78,10 +78,10 @@ public sealed class QueryService : IQueryService
                     // The reduced floor replaces even a caller-supplied MinEffectiveScore.
                     minScore = _config.FairUse.ReducedMinScore;
                     fairUseInfo = new FairUseInfo(
-                        IsReducedResponse: true,
+                        Limited:           true,
                         ContributorScore:  score,
                         Threshold:         _config.FairUse.ContributorThreshold,
-                        Message:           "Contribute episodes, outcomes, and feedback to receive full query results.");
+                        Hint:              "Contribute episodes, outcomes, and feedback to receive full query results.");
                 }
             }
         }
@@ -150,8 +150,8 @@ public sealed class QueryService : IQueryService
         // Retrieval over-fetches (limit * 3).
         var scoredMatches = scored.Select(r =>
         {
-            var (finalScore, effectiveScore) = ScoreInsight(r.Insight, r.Similarity, r.LexicalScore, semWeight, lexWeight);
-            return (Insight: r.Insight, Similarity: r.Similarity, Lexical: r.LexicalScore,
+            var (finalScore, effectiveScore) = ScoreInsight(r.Item, r.SemanticScore, r.LexicalScore, semWeight, lexWeight);
+            return (Insight: r.Item, Similarity: r.SemanticScore, Lexical: r.LexicalScore,
                     EffectiveScore: effectiveScore, FinalScore: finalScore);
         });
 
@@ -203,7 +203,7 @@ public sealed class QueryService : IQueryService
             r.EffectiveScore,
             r.Insight.Status,
             Tags: r.Insight.InsightTags.Select(it => it.Tag.Value).ToList(),
-            EpisodeCount: r.Insight.EpisodeInsights.Count,
+            SourceEpisodeCount: r.Insight.EpisodeInsights.Count,
             FinalScore: r.FinalScore,
             SemanticSimilarity: r.Similarity,
             LexicalScore: r.Lexical)).ToList();
@@ -279,10 +279,10 @@ public sealed class QueryService : IQueryService
                 {
                     limit = _config.FairUse.ReducedLimit;
                     fairUseInfo = new FairUseInfo(
-                        IsReducedResponse: true,
+                        Limited:           true,
                         ContributorScore:  score,
                         Threshold:         _config.FairUse.ContributorThreshold,
-                        Message:           "Contribute episodes, outcomes, and feedback to receive full query results.");
+                        Hint:              "Contribute episodes, outcomes, and feedback to receive full query results.");
                 }
             }
         }
@@ -325,13 +325,13 @@ public sealed class QueryService : IQueryService
         var weighted = scored
             .Select(r =>
             {
-                var weight = Scoring.RelevanceScore(r.Similarity, r.Lexical, semWeight, lexWeight);
+                var weight = Scoring.RelevanceScore(r.SemanticScore, r.LexicalScore, semWeight, lexWeight);
                 return new EpisodeMatch(
-                    r.Episode.Id, r.Episode.Situation, r.Episode.DecisionChosenOption,
-                    weight, r.Similarity, r.Lexical, r.Episode.EpisodeTags.Select(et => et.Tag.Value).ToList(),
+                    r.Item.Id, r.Item.Situation, r.Item.DecisionChosenOption,
+                    weight, r.SemanticScore, r.LexicalScore, r.Item.EpisodeTags.Select(et => et.Tag.Value).ToList(),
                     weight,
-                    Scoring.EpisodeQuality(r.Episode.OutcomeResult),
-                    r.Episode.OutcomeResult);
+                    Scoring.EpisodeQuality(r.Item.OutcomeResult),
+                    r.Item.OutcomeResult);
             })
             .ToList();
 
@@ -420,20 +420,20 @@ public sealed class QueryService : IQueryService
         var insightMatches = insightScored
             .Select(r =>
             {
-                var (scored, effective) = ScoreInsight(r.Insight, r.Similarity, r.LexicalScore, semWeight, lexWeight);
+                var (scored, effective) = ScoreInsight(r.Item, r.SemanticScore, r.LexicalScore, semWeight, lexWeight);
                 return new InsightMatch(
-                    r.Insight.Id,
-                    r.Insight.Category,
-                    r.Insight.SituationPattern,
-                    r.Insight.Recommendation,
-                    r.Insight.Confidence,
-                    r.Insight.RelevanceScore,
+                    r.Item.Id,
+                    r.Item.Category,
+                    r.Item.SituationPattern,
+                    r.Item.Recommendation,
+                    r.Item.Confidence,
+                    r.Item.RelevanceScore,
                     effective,
-                    r.Insight.Status,
-                    Tags: r.Insight.InsightTags.Select(it => it.Tag.Value).ToList(),
-                    EpisodeCount: r.Insight.EpisodeInsights.Count,
+                    r.Item.Status,
+                    Tags: r.Item.InsightTags.Select(it => it.Tag.Value).ToList(),
+                    SourceEpisodeCount: r.Item.EpisodeInsights.Count,
                     FinalScore: scored,
-                    SemanticSimilarity: r.Similarity,
+                    SemanticSimilarity: r.SemanticScore,
                     LexicalScore: r.LexicalScore);
             })
             .OrderByDescending(x => x.FinalScore)
@@ -459,18 +459,18 @@ public sealed class QueryService : IQueryService
             episodeMatches = episodeScored
                 .Select(r =>
                 {
-                    var weight = Scoring.RelevanceScore(r.Similarity, r.Lexical, semWeight, lexWeight);
+                    var weight = Scoring.RelevanceScore(r.SemanticScore, r.LexicalScore, semWeight, lexWeight);
                     return new EpisodeMatch(
-                        r.Episode.Id,
-                        r.Episode.Situation,
-                        r.Episode.DecisionChosenOption,
+                        r.Item.Id,
+                        r.Item.Situation,
+                        r.Item.DecisionChosenOption,
                         weight,
-                        r.Similarity,
-                        r.Lexical,
-                        r.Episode.EpisodeTags.Select(et => et.Tag.Value).ToList(),
+                        r.SemanticScore,
+                        r.LexicalScore,
+                        r.Item.EpisodeTags.Select(et => et.Tag.Value).ToList(),
                         weight,
-                        Scoring.EpisodeQuality(r.Episode.OutcomeResult),
-                        r.Episode.OutcomeResult);
+                        Scoring.EpisodeQuality(r.Item.OutcomeResult),
+                        r.Item.OutcomeResult);
                 })
                 .OrderByDescending(e => e.Weight)
                 .Take(limit)

@@ -128,10 +128,10 @@ public class ImportExportController : ControllerBase
         {
             foreach (var dto in request.Insights)
             {
-                // An unknown category is stored as BestPractice.
+                // An unknown category is stored as Operational.
                 var category = Enum.TryParse<InsightCategory>(dto.Category, true, out var cat)
                     ? cat
-                    : InsightCategory.BestPractice;
+                    : InsightCategory.Operational;
 
                 // Id, RelevanceScore and Status from the file are not passed on. Every imported
                 // lesson is attributed to "import".
