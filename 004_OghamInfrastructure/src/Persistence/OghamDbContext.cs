@@ -26,7 +26,7 @@ public abstract class OghamDbContext : DbContext, IOghamDb
     /// </summary>
     protected static readonly ValueComparer<float[]> EmbeddingComparer =
         new(
-            (a, b) => a != null && b != null && a.AsSpan().SequenceEqual(b.AsSpan()),
+            (a, b) => a != null && b != null && a.SequenceEqual(b),
             v => v == null ? 0 : OhianBlobHelpers.ComputeEmbeddingStatus(v, v.Length),
             v => v == null ? null : (float[])v.Clone());
 
@@ -45,7 +45,7 @@ public abstract class OghamDbContext : DbContext, IOghamDb
 
     Task<int> IOghamDb.SaveChangesAsync(CancellationToken ct) => SaveChangesAsync(ct);
 
-    public virtual async Task<List<(Insight Insight, float Score, float VectorScore)>> FindSimilarInsightsAsync(
+    public virtual async Task<List<(Insight Item, float SemanticScore, float LexicalScore)>> FindSimilarInsightsAsync(
         float[] embedding,
         string text,
         IQueryable<Insight> candidates,
@@ -63,8 +63,7 @@ public abstract class OghamDbContext : DbContext, IOghamDb
             ? await ComputeLexicalScoresAsync(candidates, text, useLexicalIdf, ct)
             : new Dictionary<Guid, float>();
 
-        // The empty semantic map means every result's vector score comes back as the lexical
-        // score, since the third tuple field is filled from Lexical.
+        // The empty semantic map means every result's semantic score comes back as 0.
         return await RankAndLoadAsync(
             new Dictionary<Guid, float>(),
             lexical,
@@ -164,7 +163,7 @@ public abstract class OghamDbContext : DbContext, IOghamDb
     /// Ranking and top-N selection run in application code; only the identifier set is pushed
     /// down to SQL.
     /// </summary>
-    protected async Task<List<(Insight Insight, float Score, float VectorScore)>> RankAndLoadAsync(
+    protected async Task<List<(Insight Item, float SemanticScore, float LexicalScore)>> RankAndLoadAsync(
         IReadOnlyDictionary<Guid, float> semantic,
         IReadOnlyDictionary<Guid, float> lexical,
         float semanticWeight,
@@ -215,7 +214,7 @@ public abstract class OghamDbContext : DbContext, IOghamDb
     }
 
     /// <inheritdoc />
-    public virtual async Task<List<(Episode Episode, float Score, float VectorScore)>> FindSimilarEpisodesAsync(
+    public virtual async Task<List<(Episode Item, float SemanticScore, float LexicalScore)>> FindSimilarEpisodesAsync(
         float[] embedding,
         string text,
         IQueryable<Episode> candidates,
@@ -320,7 +319,7 @@ public abstract class OghamDbContext : DbContext, IOghamDb
     /// <paramref name="limit"/> Episodes with their tags and insight links. Ranking and top-N
     /// selection run in application code; only the identifier set is pushed down to SQL.
     /// </summary>
-    protected async Task<List<(Episode Episode, float Score, float VectorScore)>> RankAndLoadEpisodesAsync(
+    protected async Task<List<(Episode Item, float SemanticScore, float LexicalScore)>> RankAndLoadEpisodesAsync(
         IReadOnlyDictionary<Guid, float> semantic,
         IReadOnlyDictionary<Guid, float> lexical,
         float semanticWeight,
@@ -429,7 +428,7 @@ public abstract class OghamDbContext : DbContext, IOghamDb
             // JSON-backed columns compare by serialized text and snapshot by a
             // serialize/deserialize round trip. That lets change tracking notice in-place edits to
             // the list.
-            e.Property(x => x.Options)
+            e.Property(x => x.Options).IsRequired(false)
                 .HasConversion(
                     v => v == null ? null : System.Text.Json.JsonSerializer.Serialize(v, (System.Text.Json.JsonSerializerOptions?)null),
                     v => v == null ? null : System.Text.Json.JsonSerializer.Deserialize<List<Domain.ValueObjects.EpisodeOption>>(v, (System.Text.Json.JsonSerializerOptions?)null))

@@ -37,7 +37,7 @@ public class PostgreSqlDbContext : OghamDbContext
         });
     }
 
-    public override async Task<List<(Insight Insight, float Similarity, float FinalScore)>> FindSimilarInsightsAsync(
+    public override async Task<List<(Insight Item, float SemanticScore, float LexicalScore)>> FindSimilarInsightsAsync(
         float[] embedding, string text, IQueryable<Insight> candidates,
         float threshold, float semanticWeight, float lexicalWeight, bool useLexicalIdf,
         int limit, CancellationToken ct = default)
@@ -89,7 +89,7 @@ public class PostgreSqlDbContext : OghamDbContext
         return await RankAndLoadAsync(semantic, lexical, semanticWeight, lexicalWeight, limit, ct);
     }
 
-    public override async Task<List<(Episode Episode, float Similarity, float FinalScore)>> FindSimilarEpisodesAsync(
+    public override async Task<List<(Episode Item, float SemanticScore, float LexicalScore)>> FindSimilarEpisodesAsync(
         float[] embedding, string text, IQueryable<Episode> candidates,
         float threshold, float semanticWeight, float lexicalWeight, bool useLexicalIdf,
         int limit, CancellationToken ct = default)

@@ -52,7 +52,7 @@ public class EpisodesController : ControllerBase
             Tags: tagList?.Count > 0 ? tagList : null,
             EscalationType: et,
             Quality: eq,
-            Status: null,
+            DistillationStatus: null,
             FromDate: fromDate,
             ToDate: toDate,
             Search: null,

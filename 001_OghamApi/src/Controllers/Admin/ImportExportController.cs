@@ -118,7 +118,7 @@ public class ImportExportController : ControllerBase
                     DecisionReasoning: dto.DecisionReasoning,
                     EscalationType: parsedEscalation,
                     DebateTrace: null,
-                    Tags: dto.Tags,
+                    DomainTags: dto.Tags,
                     null), ct);
                 episodeCount++;
             }
@@ -141,7 +141,7 @@ public class ImportExportController : ControllerBase
                     Recommendation: dto.Recommendation,
                     Confidence: dto.Confidence,
                     Tags: dto.Tags,
-                    AuthorPatId: "import"), ct);
+                    Actor: "import"), ct);
                 insightCount++;
             }
         }

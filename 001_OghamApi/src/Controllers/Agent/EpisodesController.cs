@@ -92,9 +92,9 @@ public class EpisodesController : ControllerBase
 
         var q = new QueryEpisodesCommand(
             Situation: request.Situation,
-            AgentId: clientSystemName,
-            AgentType: null,
-            Tags: request.Tags,
+            ClientSystemName: clientSystemName,
+            ClientInstanceId: null,
+            FilterTags: request.Tags,
             Limit: request.Limit,
             MinRelevance: request.MinRelevance);
 
@@ -156,7 +156,7 @@ public class EpisodesController : ControllerBase
             DecisionReasoning: request.DecisionReasoning,
             EscalationType: request.EscalationType,
             DebateTrace: request.DebateTrace,
-            Tags: request.DomainTags);
+            DomainTags: request.DomainTags);
 
         var result = await _episodeService.SubmitAsync(command, ct);
 

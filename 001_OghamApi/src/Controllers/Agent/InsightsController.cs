@@ -125,7 +125,7 @@ public class InsightsController : ControllerBase
 
         var command = new SubmitFeedbackCommand(
             Rating: request.Rating,
-            Reviewer: clientSystemName,
+            ClientSystemName: clientSystemName,
             Comment: request.Comment);
 
         var found = await _feedbackService.SubmitFeedbackAsync(id, command, ct);

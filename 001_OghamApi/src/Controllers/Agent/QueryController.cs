@@ -39,12 +39,12 @@ public class QueryController : ControllerBase
         // A missing Filters object leaves every filter null.
         var command = new QueryCommand(
             Situation: request.Situation,
-            AgentSystem: agentId,
-            EmbeddingModel: null,
-            Tags: request.Filters?.Tags,
-            Category: request.Filters?.Category,
-            Status: request.Filters?.Status,
-            EscalationType: request.Filters?.EscalationType,
+            ClientSystemName: agentId,
+            ClientInstanceId: null,
+            FilterTags: request.Filters?.Tags,
+            FilterCategory: request.Filters?.Category,
+            FilterStatus: request.Filters?.Status,
+            FilterEscalationType: request.Filters?.EscalationType,
             Limit: request.Limit,
             MinEffectiveScore: request.MinEffectiveScore);
 

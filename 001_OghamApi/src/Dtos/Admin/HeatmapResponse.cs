@@ -17,3 +17,12 @@ public sealed class HeatmapResponse
     /// <summary>Data series.</summary>
     public List<HeatmapSeriesDto> Series { get; set; } = new();
 }
+
+/// <summary>
+/// One heatmap row: a label and its counts in date order.
+/// </summary>
+public sealed class HeatmapSeriesDto
+{
+    public string Label { get; set; } = string.Empty;
+    public List<int> Values { get; set; } = new();
+}

@@ -45,3 +45,19 @@ public sealed class EpisodeExportDto
     public List<string> Tags { get; set; } = new();
     public DateTime CreatedAt { get; set; }
 }
+
+/// <summary>
+/// Insight export DTO.
+/// </summary>
+public sealed class InsightExportDto
+{
+    public Guid Id { get; set; }
+    public string Category { get; set; } = string.Empty;
+    public string SituationPattern { get; set; } = string.Empty;
+    public string Recommendation { get; set; } = string.Empty;
+    public float Confidence { get; set; }
+    public float RelevanceScore { get; set; }
+    public string Status { get; set; } = string.Empty;
+    public List<string> Tags { get; set; } = new();
+    public DateTime CreatedAt { get; set; }
+}

@@ -31,3 +31,23 @@ public sealed class PendingOutcomeDto
     public string DecisionChosenOption { get; set; } = string.Empty;
     public DateTime CreatedAt { get; set; }
 }
+
+/// <summary>
+/// One ranked insight with its scores.
+/// </summary>
+public sealed class InsightMatchDto
+{
+    public Guid InsightId { get; set; }
+    public string Category { get; set; } = string.Empty;
+    public string SituationPattern { get; set; } = string.Empty;
+    public string Recommendation { get; set; } = string.Empty;
+    public float Confidence { get; set; }
+    public float RelevanceScore { get; set; }
+    public float EffectiveScore { get; set; }
+    public string Status { get; set; } = string.Empty;
+    public List<string> Tags { get; set; } = new();
+    public int SourceEpisodeCount { get; set; }
+    public float FinalScore { get; set; }
+    public float MatchRelevanceScore { get; set; }
+    public float QualityScore { get; set; }
+}

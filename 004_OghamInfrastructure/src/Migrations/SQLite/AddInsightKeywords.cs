@@ -1,14 +1,10 @@
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Ogham.Infrastructure.Persistence;
 
 #nullable disable
 
 namespace Ogham.Infrastructure.Migrations.SQLite
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20260604095003_AddInsightKeywords")]
     public partial class AddInsightKeywords : Migration
     {
         /// <inheritdoc />
