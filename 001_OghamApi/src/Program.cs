@@ -6,6 +6,8 @@ using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.EntityFrameworkCore;
 using Ogham.Api.Auth;
+using Ogham.Api.Mcp.Admin;
+using Ogham.Api.Mcp.Agent;
 using Ogham.Api.Services;
 using Ogham.Api.Workers;
 using Ogham.Application.Configuration;
@@ -23,55 +25,20 @@ builder.Configuration
 
 var config = builder.Configuration.GetSection(OghamConfig.SectionName).Get<OghamConfig>() ?? new OghamConfig();
 var services = builder.Services;
-services.AddSingleton(config);
-
-// Database
-if (config.Database.Provider.Equals("postgresql", StringComparison.OrdinalIgnoreCase))
+if (config.Mcp.Transport.Equals("stdio", StringComparison.OrdinalIgnoreCase))
 {
-    services.AddDbContext<PostgreSqlDbContext>(o => o.UseNpgsql(config.Database.ConnectionString, n => n.UseVector()));
-    services.AddScoped<OghamDbContext>(sp => sp.GetRequiredService<PostgreSqlDbContext>());
+    // MCP over standard input/output only: no HTTP host, logs on standard error
+    var stdio = Host.CreateApplicationBuilder(args);
+    stdio.Configuration.AddConfiguration(builder.Configuration);
+    stdio.Logging.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace);
+    AddOgham(stdio.Services, config).WithStdioServerTransport();
+    var stdioHost = stdio.Build();
+    PrepareDatabase(stdioHost.Services);
+    await stdioHost.RunAsync();
+    return;
 }
-else
-{
-    services.AddDbContext<SqliteDbContext>(o => o.UseSqlite(config.Database.ConnectionString));
-    services.AddScoped<OghamDbContext>(sp => sp.GetRequiredService<SqliteDbContext>());
-}
-services.AddScoped<IOghamDb>(sp => sp.GetRequiredService<OghamDbContext>());
-
-// LLM and embedding clients, chosen per scope so settings changed at run time apply
-services.AddScoped<ILlmClient>(_ =>
-{
-    var llm = config.Llm;
-    if (!llm.Enabled) return new NoOpLlmClient();
-    return llm.Provider.Equals("anthropic", StringComparison.OrdinalIgnoreCase)
-        ? new AnthropicLlmClient(llm.ApiKey, llm.Model)
-        : new OpenAiLlmClient(llm.ApiKey, llm.Model, string.IsNullOrWhiteSpace(llm.BaseUrl) ? null : llm.BaseUrl.Trim());
-});
-services.AddScoped<IEmbeddingClient>(_ => config.Llm.Enabled
-    ? new OpenAiEmbeddingClient(config.Llm.EmbeddingApiKey, config.Llm.EmbeddingModel, config.Llm.EmbeddingBaseUrl)
-    : new NoOpEmbeddingClient());
-services.AddScoped<ITranslationService, LlmTranslationService>();
-
-// Application services
-services.AddScoped<IEpisodeService, EpisodeService>();
-services.AddScoped<IInsightService, InsightService>();
-services.AddScoped<IFeedbackService, FeedbackService>();
-services.AddScoped<ITagService, TagService>();
-services.AddScoped<IPatService, PatService>();
-services.AddScoped<IQueryService, QueryService>();
-services.AddScoped<IQueryLogService, QueryLogService>();
-services.AddScoped<IContributorScoreService, ContributorScoreService>();
-services.AddScoped<IDistillationService, DistillationService>();
-services.AddScoped<IReindexService, ReindexService>();
-services.AddScoped<IGraphDataService, GraphDataService>();
-services.AddMemoryCache();
-services.AddHttpContextAccessor();
-services.AddScoped<UiAuthService>();
+AddOgham(services, config).WithHttpTransport(o => o.Stateless = true);
 services.AddSingleton<SetupService>();
-services.AddSingleton<ISettingsWriterService, SettingsWriterService>();
-services.AddSingleton<UpdateService>();
-services.AddHostedService<DistillationWorker>();
-services.AddHostedService<UpdateCheckWorker>();
 
 // Authentication: the bearer key when an Authorization header is present, else the console cookie
 services.AddAuthentication("Ogham")
@@ -108,12 +75,7 @@ if (string.IsNullOrEmpty(builder.Configuration["urls"]))
 
 var app = builder.Build();
 
-using (var scope = app.Services.CreateScope())
-{
-    var db = scope.ServiceProvider.GetRequiredService<OghamDbContext>();
-    if (db is SqliteDbContext) db.Database.Migrate();
-    else db.Database.EnsureCreated();
-}
+PrepareDatabase(app.Services);
 
 var setup = app.Services.GetRequiredService<SetupService>();
 if (setup.IsSetupRequired())
@@ -148,9 +110,79 @@ if (setup.IsSetupRequired())
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
+if (config.Host.AgentMcp || config.Host.AdminMcp)
+    app.MapMcp("/mcp").RequireAuthorization();
 app.MapOpenApi();
 
 app.Run();
+
+static IMcpServerBuilder AddOgham(IServiceCollection services, OghamConfig config)
+{
+    services.AddSingleton(config);
+
+    // Database
+    if (config.Database.Provider.Equals("postgresql", StringComparison.OrdinalIgnoreCase))
+    {
+        services.AddDbContext<PostgreSqlDbContext>(o => o.UseNpgsql(config.Database.ConnectionString, n => n.UseVector()));
+        services.AddScoped<OghamDbContext>(sp => sp.GetRequiredService<PostgreSqlDbContext>());
+    }
+    else
+    {
+        services.AddDbContext<SqliteDbContext>(o => o.UseSqlite(config.Database.ConnectionString));
+        services.AddScoped<OghamDbContext>(sp => sp.GetRequiredService<SqliteDbContext>());
+    }
+    services.AddScoped<IOghamDb>(sp => sp.GetRequiredService<OghamDbContext>());
+
+    // LLM and embedding clients, chosen per scope so settings changed at run time apply
+    services.AddScoped<ILlmClient>(_ =>
+    {
+        var llm = config.Llm;
+        if (!llm.Enabled) return new NoOpLlmClient();
+        return llm.Provider.Equals("anthropic", StringComparison.OrdinalIgnoreCase)
+            ? new AnthropicLlmClient(llm.ApiKey, llm.Model)
+            : new OpenAiLlmClient(llm.ApiKey, llm.Model, string.IsNullOrWhiteSpace(llm.BaseUrl) ? null : llm.BaseUrl.Trim());
+    });
+    services.AddScoped<IEmbeddingClient>(_ => config.Llm.Enabled
+        ? new OpenAiEmbeddingClient(config.Llm.EmbeddingApiKey, config.Llm.EmbeddingModel, config.Llm.EmbeddingBaseUrl)
+        : new NoOpEmbeddingClient());
+    services.AddScoped<ITranslationService, LlmTranslationService>();
+
+    // Application services
+    services.AddScoped<IEpisodeService, EpisodeService>();
+    services.AddScoped<IInsightService, InsightService>();
+    services.AddScoped<IFeedbackService, FeedbackService>();
+    services.AddScoped<ITagService, TagService>();
+    services.AddScoped<IPatService, PatService>();
+    services.AddScoped<IQueryService, QueryService>();
+    services.AddScoped<IQueryLogService, QueryLogService>();
+    services.AddScoped<IContributorScoreService, ContributorScoreService>();
+    services.AddScoped<IDistillationService, DistillationService>();
+    services.AddScoped<IReindexService, ReindexService>();
+    services.AddScoped<IGraphDataService, GraphDataService>();
+    services.AddMemoryCache();
+    services.AddHttpContextAccessor();
+    services.AddScoped<UiAuthService>();
+    services.AddSingleton<ISettingsWriterService, SettingsWriterService>();
+    services.AddSingleton<UpdateService>();
+    services.AddHostedService<DistillationWorker>();
+    services.AddHostedService<UpdateCheckWorker>();
+
+    // MCP tools: the agent surface first, so its get_episode wins when both surfaces are on
+    var mcp = services.AddMcpServer();
+    if (config.Host.AgentMcp)
+        mcp.WithTools<EpisodeMcpTools>().WithTools<InsightMcpTools>().WithTools<QueryMcpTools>();
+    if (config.Host.AdminMcp)
+        mcp.WithTools<EpisodeAdminMcpTools>().WithTools<InsightAdminMcpTools>().WithTools<StatsImportExportMcpTools>();
+    return mcp;
+}
+
+static void PrepareDatabase(IServiceProvider provider)
+{
+    using var scope = provider.CreateScope();
+    var db = scope.ServiceProvider.GetRequiredService<OghamDbContext>();
+    if (db is SqliteDbContext) db.Database.Migrate();
+    else db.Database.EnsureCreated();
+}
 
 static Task Answer(RedirectContext<CookieAuthenticationOptions> ctx, int status)
 {

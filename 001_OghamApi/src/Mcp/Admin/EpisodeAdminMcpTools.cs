@@ -56,7 +56,7 @@ public sealed class EpisodeAdminMcpTools(IEpisodeService episodeService, IHttpCo
             DistillationStatus: null,
             FromDate: parsedFrom,
             ToDate: parsedTo,
-            Project: null,
+            Search: null,
             Page: page,
             PageSize: pageSize);
 

@@ -180,8 +180,8 @@ public sealed class InsightAdminMcpTools
         // service propagates to the MCP host.
         try
         {
-            var (requested, linked, skipped) = await _insightService.LinkEpisodesAsync(iid, ids, ct);
-            return JsonSerializer.Serialize(new { insightId = iid, requested, linked, skipped });
+            var (linked, skipped, notFound) = await _insightService.LinkEpisodesAsync(iid, ids, ct);
+            return JsonSerializer.Serialize(new { insightId = iid, linked, skipped, notFound });
         }
         catch (KeyNotFoundException ex)
         {

@@ -76,12 +76,12 @@ public sealed class EpisodeMcpTools
             TaskDescription:        taskDescription,
             Situation:              situation,
             Options:                null,
-            Decision_ChosenOption:  decisionChosenOption,
-            Decision_Reasoning:     decisionReasoning,
+            DecisionChosenOption:   decisionChosenOption,
+            DecisionReasoning:      decisionReasoning,
             EscalationType:         esc,
             DebateTrace:            null,
-            Tags:                   tags,
-            ContributorPatId:       contributorPatId);
+            DomainTags:             tags,
+            PatId:                  contributorPatId);
 
         var result = await _episodeService.SubmitAsync(cmd, ct);
 

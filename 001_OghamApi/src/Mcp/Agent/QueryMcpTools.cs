@@ -5,7 +5,6 @@ using ModelContextProtocol.Server;
 using Ogham.Application;
 using Ogham.Application.Commands;
 using Ogham.Application.Interfaces;
-using Ogham.Application.Mcp;
 using Ogham.Domain.Enums;
 
 namespace Ogham.Api.Mcp.Agent;
