@@ -177,17 +177,19 @@ public sealed class InsightService : IInsightService
 
     public async Task RecalculateRelevanceScoreAsync(Insight insight, CancellationToken ct = default)
     {
-        // Tags and feedback are read from the database rather than from the loaded navigations, so
-        // tag links that were added but not yet saved are not seen here.
+        // Tags are read from the database rather than from the loaded navigations, so tag links
+        // that were added but not yet saved are not seen here. Feedback is read from the database
+        // together with rows added but not yet saved, so a rating being submitted counts.
         var tags = await _db.InsightTags
             .Where(it => it.InsightId == insight.Id)
             .Include(it => it.Tag)
             .Select(it => it.Tag)
             .ToListAsync(ct);
 
-        var feedbacks = await _db.InsightUsageFeedbacks
+        await _db.InsightUsageFeedbacks
             .Where(f => f.InsightId == insight.Id)
-            .ToListAsync(ct);
+            .LoadAsync(ct);
+        var feedbacks = _db.InsightUsageFeedbacks.Local.Where(f => f.InsightId == insight.Id).ToList();
 
         insight.RelevanceScore = RelevanceScoreCalculator.Calculate(
             insight, tags, feedbacks, _config.Decay.DefaultHalfLifeDays);
