@@ -24,6 +24,7 @@ public sealed class InsightService : IInsightService
     {
         var query = _db.Insights
             .Include(i => i.InsightTags).ThenInclude(it => it.Tag)
+            .Include(i => i.EpisodeInsights)
             .AsQueryable();
 
         if (filter.Status?.Count > 0)
@@ -114,6 +115,7 @@ public sealed class InsightService : IInsightService
         var insight = await _db.Insights
             .Include(i => i.InsightTags).ThenInclude(it => it.Tag)
             .Include(i => i.UsageFeedbacks)
+            .Include(i => i.EpisodeInsights)
             .FirstOrDefaultAsync(i => i.Id == insightId, ct);
 
         if (insight is null) return null;
@@ -153,9 +155,10 @@ public sealed class InsightService : IInsightService
 
     public async Task<Insight?> InvalidateAsync(Guid insightId, InvalidateInsightCommand command, CancellationToken ct = default)
     {
-        // Tags and feedback are not loaded because invalidation only changes the status and adds a
-        // log entry.
-        var insight = await _db.Insights.FirstOrDefaultAsync(i => i.Id == insightId, ct);
+        // Tags and source links are loaded for the answer; invalidation only changes the status and
+        // adds a log entry.
+        var insight = await _db.Insights.Include(i => i.InsightTags).ThenInclude(it => it.Tag)
+            .Include(i => i.EpisodeInsights).FirstOrDefaultAsync(i => i.Id == insightId, ct);
         if (insight is null) return null;
 
         insight.Status = InsightStatus.Invalidated;

@@ -156,7 +156,8 @@ public class EpisodesController : ControllerBase
             DecisionReasoning: request.DecisionReasoning,
             EscalationType: request.EscalationType,
             DebateTrace: request.DebateTrace,
-            DomainTags: request.DomainTags);
+            DomainTags: request.DomainTags,
+            PatId: Guid.TryParse(User.FindFirst("pat_id")?.Value, out var patId) ? patId : null);
 
         var result = await _episodeService.SubmitAsync(command, ct);
 

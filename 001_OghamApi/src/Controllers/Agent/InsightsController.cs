@@ -126,7 +126,8 @@ public class InsightsController : ControllerBase
         var command = new SubmitFeedbackCommand(
             Rating: request.Rating,
             ClientSystemName: clientSystemName,
-            Comment: request.Comment);
+            Comment: request.Comment,
+            PatId: Guid.TryParse(User.FindFirst("pat_id")?.Value, out var patId) ? patId : null);
 
         var found = await _feedbackService.SubmitFeedbackAsync(id, command, ct);
         // Only a missing insight gives 404. Accepted feedback returns 204 with no body.

@@ -46,7 +46,9 @@ public class QueryController : ControllerBase
             FilterStatus: request.Filters?.Status,
             FilterEscalationType: request.Filters?.EscalationType,
             Limit: request.Limit,
-            MinEffectiveScore: request.MinEffectiveScore);
+            MinEffectiveScore: request.MinEffectiveScore,
+            PatId: Guid.TryParse(User.FindFirst("pat_id")?.Value, out var patId) ? patId : null,
+            FairUseApplies: User.FindFirst("fairuse_applies")?.Value != "false");
 
         var result = await _queryService.QueryAsync(command, ct);
 
@@ -79,7 +81,9 @@ public class QueryController : ControllerBase
                 Situation = p.Situation,
                 DecisionChosenOption = p.DecisionChosenOption,
                 CreatedAt = p.CreatedAt
-            }).ToList()
+            }).ToList(),
+            QueryLogId = result.QueryLogId,
+            FairUse = result.FairUse
         };
 
         return Ok(response);

@@ -15,6 +15,12 @@ public sealed class QueryResponse
     /// calling agent recognize a gap in the feedback loop.
     /// </summary>
     public List<PendingOutcomeDto> PendingOutcomes { get; set; } = new();
+
+    /// <summary>ID of the logged query, to link feedback to it. Null when the log write failed.</summary>
+    public Guid? QueryLogId { get; set; }
+
+    /// <summary>Set when fair use reduced this answer.</summary>
+    public Ogham.Application.Results.FairUseInfo? FairUse { get; set; }
 }
 
 /// <summary>
