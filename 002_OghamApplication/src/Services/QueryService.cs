@@ -367,7 +367,7 @@ public sealed class QueryService : IQueryService
                 PendingOutcomesCount = 0,
                 EmbeddingLatencyMs = embedding.Length > 0 ? (int)embeddingSw.ElapsedMilliseconds : null,
                 TotalLatencyMs     = (int)totalSw.ElapsedMilliseconds,
-                Mode               = embedding.Length > 0 ? "semantic-episodes" : "text-episodes"
+                Mode               = embedding.Length > 0 ? "semantic-episode" : "text-episodes"
             };
             _db.QueryLogs.Add(log);
             await _db.SaveChangesAsync(ct);

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Ogham.Domain.Entities;
 using Pgvector.EntityFrameworkCore;
 
@@ -8,6 +9,13 @@ public class PostgreSqlDbContext : OghamDbContext
 {
     public PostgreSqlDbContext(DbContextOptions<PostgreSqlDbContext> options)
         : base(options) { }
+
+    /// <summary>
+    /// timestamptz columns take only UTC values; a date bound from a query string without an
+    /// offset arrives as Unspecified and is taken as UTC, as SQLite's text comparison takes it.
+    /// </summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        => configurationBuilder.Properties<DateTime>().HaveConversion<UtcDateTimeConverter>();
 
     protected override void ConfigureProviderSpecific(ModelBuilder modelBuilder)
     {
@@ -19,12 +27,14 @@ public class PostgreSqlDbContext : OghamDbContext
             // Column width is fixed at 1536; embeddings of another length will not fit this
             // column.
             e.Property(x => x.Embedding)
+                .HasConversion(v => ToVector(v), v => FromVector(v), EmbeddingComparer)
                 .HasColumnType("vector(1536)");
         });
 
         modelBuilder.Entity<Insight>(e =>
         {
             e.Property(x => x.Embedding)
+                .HasConversion(v => ToVector(v), v => FromVector(v), EmbeddingComparer)
                 .HasColumnType("vector(1536)");
         });
 
@@ -127,6 +137,13 @@ public class PostgreSqlDbContext : OghamDbContext
 
         return await RankAndLoadEpisodesAsync(semantic, lexical, semanticWeight, lexicalWeight, limit, ct);
     }
+
+    private sealed class UtcDateTimeConverter() : ValueConverter<DateTime, DateTime>(
+        v => DateTime.SpecifyKind(v, DateTimeKind.Utc), v => v);
+
+    private static Pgvector.Vector? ToVector(float[]? v) => v == null ? null : new Pgvector.Vector(v);
+
+    private static float[]? FromVector(Pgvector.Vector? v) => v?.ToArray();
 
     /// <summary>
     /// Column names must match the "Id" and "Similarity" aliases in the SELECT.
