@@ -264,7 +264,7 @@ public class ServiceRulesTests : IDisposable
             new QueryEpisodesCommand("cache stampede", "client", "i", null!, 5, 0.7f));
 
         Assert.Equal(close.Id, result.Episodes.Single().EpisodeId);
-        Assert.Equal("semantic-episodes", _store.Fresh().QueryLogs.Single().Mode);
+        Assert.Equal("semantic-episode", _store.Fresh().QueryLogs.Single().Mode);
     }
 
     [Fact]
