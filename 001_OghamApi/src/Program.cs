@@ -2,10 +2,14 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Authorization.Policy;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.EntityFrameworkCore;
+using MudBlazor.Services;
 using Ogham.Api.Auth;
+using Ogham.Api.Components;
 using Ogham.Api.Services;
 using Ogham.Api.Workers;
 using Ogham.Application.Configuration;
@@ -103,6 +107,18 @@ services.AddControllers()
 services.AddHealthChecks();
 services.AddOpenApi();
 
+// Web console
+if (config.Host.UI)
+{
+    services.AddRazorComponents().AddInteractiveServerComponents();
+    services.AddMudServices();
+    services.AddLocalization();
+    services.AddCascadingAuthenticationState();
+    services.AddSingleton<IAuthorizationMiddlewareResultHandler, UiRefusalHandler>();
+    // The package assets (MudBlazor's css and js) are served from the build's manifest in every environment.
+    builder.WebHost.UseStaticWebAssets();
+}
+
 if (string.IsNullOrEmpty(builder.Configuration["urls"]))
     builder.WebHost.UseUrls($"http://127.0.0.1:{config.Mcp.Port}");
 
@@ -150,6 +166,22 @@ app.UseAuthorization();
 app.MapControllers();
 app.MapOpenApi();
 
+if (config.Host.UI)
+{
+    app.UseAntiforgery();
+    app.MapStaticAssets();
+    app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
+    // The login form carries no antiforgery token.
+    app.MapPost("/ui/do-login", async (HttpContext ctx, UiAuthService auth) =>
+    {
+        var form = await ctx.Request.ReadFormAsync();
+        var principal = await auth.ValidateKeyAsync(form["apiKey"].ToString());
+        if (principal is null) return Results.Redirect("/ui/login?error=1");
+        await ctx.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal);
+        return Results.Redirect("/ui/episodes");
+    }).DisableAntiforgery();
+}
+
 app.Run();
 
 static Task Answer(RedirectContext<CookieAuthenticationOptions> ctx, int status)
@@ -176,6 +208,20 @@ sealed class HostSurfaceFilter(HostConfig host) : IApplicationFeatureProvider<Co
                 feature.Controllers.Remove(type);
         }
     }
+}
+
+/// <summary>
+/// Lets a signed-in console user without the page's policy reach the page, where the router shows
+/// the refusal instead of a redirect to an access-denied page that does not exist.
+/// </summary>
+sealed class UiRefusalHandler : IAuthorizationMiddlewareResultHandler
+{
+    private readonly AuthorizationMiddlewareResultHandler _default = new();
+
+    public Task HandleAsync(RequestDelegate next, HttpContext context, AuthorizationPolicy policy, PolicyAuthorizationResult result)
+        => result.Forbidden && context.Request.Path.StartsWithSegments("/ui")
+            ? next(context)
+            : _default.HandleAsync(next, context, policy, result);
 }
 
 public partial class Program;

@@ -109,9 +109,9 @@ public partial class EpisodeDetail : ComponentBase
 
     private static Color QualityColor(EpisodeQuality q) => q switch
     {
-        EpisodeQuality.AutoAccepted  => Color.Success,
-        EpisodeQuality.HumanOverride => Color.Warning,
-        _                            => Color.Default
+        EpisodeQuality.Complete   => Color.Success,
+        EpisodeQuality.Incomplete => Color.Warning,
+        _                         => Color.Default
     };
 
     private static Color OutcomeColor(OutcomeResult r) => r switch

@@ -113,8 +113,8 @@ public partial class EpisodesList : ComponentBase
         {
             var filter = new EpisodeListFilter(
                 Quality: _filterQuality,
-                Escalation: _filterEscalation,
-                Distillation: _filterDistillation,
+                EscalationType: _filterEscalation,
+                DistillationStatus: _filterDistillation,
                 Page: _page, PageSize: PageSize);
             var (items, total) = await EpisodeSvc.ListAsync(filter);
             _items = items;
@@ -263,9 +263,9 @@ public partial class EpisodesList : ComponentBase
     /// </summary>
     private static Color QualityColor(EpisodeQuality q) => q switch
     {
-        EpisodeQuality.Rich  => Color.Success,
-        EpisodeQuality.Basic => Color.Warning,
-        _                    => Color.Default
+        EpisodeQuality.Complete   => Color.Success,
+        EpisodeQuality.Incomplete => Color.Warning,
+        _                         => Color.Default
     };
 
     /// <summary>

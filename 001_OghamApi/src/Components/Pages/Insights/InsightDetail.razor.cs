@@ -210,9 +210,9 @@ public class InsightDetail : ComponentBase
         if (!_canWrite) return;
 
         var status = _insight!.Status;
-        // Validate is offered for Proposed and Conflict, and Invalidate for Proposed and
+        // Validate is offered for Proposed and Fading, and Invalidate for Proposed and
         // Validated. An Invalidated insight therefore shows neither button, only Edit and Delete.
-        if (status is InsightStatus.Proposed or InsightStatus.Conflict)
+        if (status is InsightStatus.Proposed or InsightStatus.Fading)
         {
             AddComponent<MudButton>(builder, 0,
                 ("Variant", Variant.Filled),
@@ -786,7 +786,7 @@ public class InsightDetail : ComponentBase
     {
         InsightStatus.Validated => Color.Success,
         InsightStatus.Proposed => Color.Info,
-        InsightStatus.Conflict => Color.Warning,
+        InsightStatus.Fading => Color.Warning,
         InsightStatus.Invalidated => Color.Error,
         _ => Color.Default
     };
@@ -807,7 +807,7 @@ public class InsightDetail : ComponentBase
         /// OpenEdit replaces this instance with one filled from the insight before setting
         /// _showEdit, so these defaults are not what the edit dialog opens with.
         /// </summary>
-        public InsightCategory Category { get; set; } = InsightCategory.Process;
+        public InsightCategory Category { get; set; } = InsightCategory.Operational;
         public string SituationPattern { get; set; } = string.Empty;
         public string Recommendation { get; set; } = string.Empty;
         public int ConfidencePercent { get; set; } = 80;

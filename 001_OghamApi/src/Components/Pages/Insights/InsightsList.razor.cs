@@ -227,10 +227,9 @@ public partial class InsightsList
 
     private static Color StatusColor(InsightStatus s) => s switch
     {
-        InsightStatus.Active => Color.Success,
-        InsightStatus.Validated => Color.Info,
-        InsightStatus.Deprecated => Color.Warning,
-        InsightStatus.Archived => Color.Error,
+        InsightStatus.Validated => Color.Success,
+        InsightStatus.Fading => Color.Warning,
+        InsightStatus.Invalidated => Color.Error,
         _ => Color.Default
     };
 
@@ -241,7 +240,7 @@ public partial class InsightsList
 
     private sealed class InsightFormModel
     {
-        public InsightCategory Category { get; set; } = InsightCategory.Process;
+        public InsightCategory Category { get; set; } = InsightCategory.Operational;
         public string SituationPattern { get; set; } = string.Empty;
         public string Recommendation { get; set; } = string.Empty;
         public int ConfidencePercent { get; set; } = 80;
