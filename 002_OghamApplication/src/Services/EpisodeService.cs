@@ -93,6 +93,7 @@ public sealed class EpisodeService : IEpisodeService
     {
         var query = _db.Episodes
             .Include(e => e.EpisodeTags).ThenInclude(et => et.Tag)
+            .Include(e => e.EpisodeInsights)
             .AsQueryable();
 
         if (filter.Tags?.Count > 0)

@@ -20,7 +20,7 @@ public sealed class TagService : ITagService
     }
 
     public Task<List<Tag>> ListAsync(CancellationToken ct = default)
-        => _db.Tags.OrderBy(t => t.Value).ToListAsync(ct);
+        => _db.Tags.Include(t => t.EpisodeTags).Include(t => t.InsightTags).OrderBy(t => t.Value).ToListAsync(ct);
 
     /// <summary>Insert a new tag or update the <c>HalfLifeDays</c> of an existing one.</summary>
     public async Task<Tag> UpsertAsync(string value, int?halfLifeDays, CancellationToken ct = default)

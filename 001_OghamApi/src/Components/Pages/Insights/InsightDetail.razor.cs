@@ -76,8 +76,7 @@ public class InsightDetail : ComponentBase
         if (_insight is not null)
         {
             // This list feeds the source-episodes card. The manage dialog reads
-            // _insight.EpisodeInsights instead, and only that collection is refreshed after
-            // linking or unlinking.
+            // _insight.EpisodeInsights instead; both are reloaded after linking or unlinking.
             _episodes = await EpisodeSvc.GetSourceEpisodesForInsightAsync(Id);
             // The situation text is cut to 40 characters for the crumb. For example, a
             // 55-character pattern shows as its first 40 characters plus "…".
@@ -741,6 +740,7 @@ public class InsightDetail : ComponentBase
             // the linked rows and the ✓ marks in search results. If the reload returns null, the
             // page switches to the not-found alert.
             _insight = await InsightSvc.GetAsync(Id);
+            _episodes = await EpisodeSvc.GetSourceEpisodesForInsightAsync(Id);
             Snackbar.Add(L["Insight_EpisodeLinked"], Severity.Success);
         }
         catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
@@ -756,6 +756,7 @@ public class InsightDetail : ComponentBase
             // The same reload as after linking, so the unlinked row disappears from the linked
             // tab.
             _insight = await InsightSvc.GetAsync(Id);
+            _episodes = await EpisodeSvc.GetSourceEpisodesForInsightAsync(Id);
             Snackbar.Add(L["Insight_EpisodeUnlinked"], Severity.Success);
         }
         catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
