@@ -76,8 +76,7 @@ public class InsightDetail : ComponentBase
         if (_insight is not null)
         {
             // This list feeds the source-episodes card. The manage dialog reads
-            // _insight.EpisodeInsights instead, and only that collection is refreshed after
-            // linking or unlinking.
+            // _insight.EpisodeInsights instead; both are reloaded after linking or unlinking.
             _episodes = await EpisodeSvc.GetSourceEpisodesForInsightAsync(Id);
             // The situation text is cut to 40 characters for the crumb. For example, a
             // 55-character pattern shows as its first 40 characters plus "…".
@@ -210,9 +209,9 @@ public class InsightDetail : ComponentBase
         if (!_canWrite) return;
 
         var status = _insight!.Status;
-        // Validate is offered for Proposed and Conflict, and Invalidate for Proposed and
+        // Validate is offered for Proposed and Fading, and Invalidate for Proposed and
         // Validated. An Invalidated insight therefore shows neither button, only Edit and Delete.
-        if (status is InsightStatus.Proposed or InsightStatus.Conflict)
+        if (status is InsightStatus.Proposed or InsightStatus.Fading)
         {
             AddComponent<MudButton>(builder, 0,
                 ("Variant", Variant.Filled),
@@ -741,6 +740,7 @@ public class InsightDetail : ComponentBase
             // the linked rows and the ✓ marks in search results. If the reload returns null, the
             // page switches to the not-found alert.
             _insight = await InsightSvc.GetAsync(Id);
+            _episodes = await EpisodeSvc.GetSourceEpisodesForInsightAsync(Id);
             Snackbar.Add(L["Insight_EpisodeLinked"], Severity.Success);
         }
         catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
@@ -756,6 +756,7 @@ public class InsightDetail : ComponentBase
             // The same reload as after linking, so the unlinked row disappears from the linked
             // tab.
             _insight = await InsightSvc.GetAsync(Id);
+            _episodes = await EpisodeSvc.GetSourceEpisodesForInsightAsync(Id);
             Snackbar.Add(L["Insight_EpisodeUnlinked"], Severity.Success);
         }
         catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
@@ -786,7 +787,7 @@ public class InsightDetail : ComponentBase
     {
         InsightStatus.Validated => Color.Success,
         InsightStatus.Proposed => Color.Info,
-        InsightStatus.Conflict => Color.Warning,
+        InsightStatus.Fading => Color.Warning,
         InsightStatus.Invalidated => Color.Error,
         _ => Color.Default
     };
@@ -807,7 +808,7 @@ public class InsightDetail : ComponentBase
         /// OpenEdit replaces this instance with one filled from the insight before setting
         /// _showEdit, so these defaults are not what the edit dialog opens with.
         /// </summary>
-        public InsightCategory Category { get; set; } = InsightCategory.Process;
+        public InsightCategory Category { get; set; } = InsightCategory.Operational;
         public string SituationPattern { get; set; } = string.Empty;
         public string Recommendation { get; set; } = string.Empty;
         public int ConfidencePercent { get; set; } = 80;
