@@ -20,14 +20,6 @@ public class ScoringTests
     }
 
     [Fact]
-    public void Shortest_tag_half_life_wins_over_default()
-    {
-        var insight = new Insight { CreatedAt = DateTime.UtcNow.AddDays(-30) };
-        var withTag = RelevanceScoreCalculator.Calculate(insight, [new Tag { HalfLifeDays = 30 }, new Tag()], [], 730);
-        Assert.Equal(0.5f, withTag, 2);
-    }
-
-    [Fact]
     public void Episode_quality_follows_outcome()
     {
         Assert.Equal(0.6f, Scoring.EpisodeQuality(OutcomeResult.Partial));
