@@ -119,4 +119,23 @@ public class DistillationTests : IDisposable
         Assert.Equal(DistillationStatus.Pending, read.Episodes.Find(episode.Id)!.DistillationStatus);
         Assert.Equal(DistillationStatus.Done, read.Episodes.Find(other.Id)!.DistillationStatus);
     }
+
+    [Fact]
+    public async Task An_edited_linked_episode_is_distilled_again_into_one_link()
+    {
+        var insight = _store.AddInsight("cache", [1, 0, 0]);
+        var episode = _store.AddEpisode("cache");
+        episode.DistillationStatus = DistillationStatus.Done;
+        _store.Db.EpisodeInsights.Add(new EpisodeInsight { EpisodeId = episode.Id, InsightId = insight.Id });
+        _store.Db.SaveChanges();
+        _store.Db.ChangeTracker.Clear();
+
+        var edited = await new EpisodeService(_store.Db).UpdateAsync(episode.Id,
+            new("client", "cache stampede", "chose", "because", EscalationType.Autonomous, ["infra"]));
+        Assert.Equal(DistillationStatus.Pending, edited!.DistillationStatus);
+        await Distil(edited);
+
+        using var read = _store.Fresh();
+        Assert.Equal(insight.Id, read.EpisodeInsights.Single().InsightId);
+    }
 }

@@ -176,7 +176,12 @@ public sealed class EpisodeService : IEpisodeService
         episode.EscalationType = command.EscalationType;
 
         if (changed)
+        {
             episode.DistillationStatus = DistillationStatus.Pending;
+            // As in QueueRedistillAsync, old episode-insight links are dropped before reprocessing.
+            _db.EpisodeInsights.RemoveRange(
+                await _db.EpisodeInsights.Where(ei => ei.EpisodeId == episode.Id).ToListAsync(ct));
+        }
 
         // All existing links are removed and rebuilt from the command, so an empty tag list leaves
         // the episode with no tags.
