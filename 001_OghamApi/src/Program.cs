@@ -160,7 +160,10 @@ static IMcpServerBuilder AddOgham(IServiceCollection services, OghamConfig confi
     }
     else
     {
-        services.AddDbContext<SqliteDbContext>(o => o.UseSqlite(config.Database.ConnectionString));
+        // A relative Data Source is opened beside the executable, where the Help page names it
+        var sqlite = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(config.Database.ConnectionString);
+        sqlite.DataSource = Path.Combine(AppContext.BaseDirectory, sqlite.DataSource);
+        services.AddDbContext<SqliteDbContext>(o => o.UseSqlite(sqlite.ConnectionString));
         services.AddScoped<OghamDbContext>(sp => sp.GetRequiredService<SqliteDbContext>());
     }
     services.AddScoped<IOghamDb>(sp => sp.GetRequiredService<OghamDbContext>());

@@ -172,6 +172,10 @@ public class UiTests
     public async Task Help_and_license_pages_render_their_content()
     {
         using var host = new TestHost();
+        var anonymous = await host.Client(null).GetAsync("/ui/help");
+        Assert.Equal(HttpStatusCode.Redirect, anonymous.StatusCode);
+        Assert.StartsWith("/ui/login", anonymous.Headers.Location?.PathAndQuery);
+        Assert.DoesNotContain(TestHost.AdminKey, await anonymous.Content.ReadAsStringAsync());
         var client = await SignInAsync(host);
         Assert.Contains($"--Ogham:Auth:AdminKey1={TestHost.AdminKey}", await PageAsync(client, "/ui/help"));
         Assert.Contains("Licensed under the Apache License", await PageAsync(client, "/ui/license"));

@@ -63,7 +63,7 @@ public sealed class McpConfig
 }
 
 /// <summary>
-/// Defaults give a local SQLite file named ogham.db in the working directory.
+/// Defaults give a local SQLite file named ogham.db beside the executable.
 /// </summary>
 public sealed class DatabaseConfig
 {
