@@ -29,6 +29,9 @@ public class AdminApiTests(ApiFixture fx) : IClassFixture<ApiFixture>
             decisionReasoning = "primary lost", escalationType = "human", domainTags = new[] { "replica" }
         });
 
+        var insight = await fx.CreateInsightAsync("Replica lag", "replica");
+        await fx.LinkAsync(insight, debate);
+
         var (page, total) = await ListAsync("/api/v1/admin/episodes?tags=replica&pageSize=1");
         Assert.Equal(2, total);
         Assert.Equal(1, page.GetArrayLength());
@@ -38,6 +41,9 @@ public class AdminApiTests(ApiFixture fx) : IClassFixture<ApiFixture>
 
         var one = await Json(await Admin.GetAsync($"/api/v1/admin/episodes/{debate}"));
         Assert.Equal("debate", one.Str("escalationType"));
+        Assert.Equal(insight, one.GetProperty("insightIds")[0].GetString());
+        var (replica, _) = await ListAsync("/api/v1/admin/episodes?tags=replica&escalationType=debate");
+        Assert.Equal(insight, replica[0].GetProperty("insightIds")[0].GetString());
         var unknown = await Admin.GetAsync($"/api/v1/admin/episodes/{Guid.NewGuid()}");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
     }

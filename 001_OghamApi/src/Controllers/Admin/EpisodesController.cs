@@ -96,7 +96,8 @@ public class EpisodesController : ControllerBase
             Quality = e.Quality.ToString().ToLower(),
             DistillationStatus = e.DistillationStatus.ToString().ToLower(),
             Tags = e.EpisodeTags.Select(et => et.Tag.Value).ToList(),
-            CreatedAt = e.CreatedAt
+            CreatedAt = e.CreatedAt,
+            InsightIds = e.EpisodeInsights.Select(ei => ei.InsightId).ToList()
         }).ToList());
     }
 
@@ -138,7 +139,8 @@ public class EpisodesController : ControllerBase
             Quality = episode.Quality.ToString().ToLower(),
             DistillationStatus = episode.DistillationStatus.ToString().ToLower(),
             Tags = episode.EpisodeTags.Select(et => et.Tag.Value).ToList(),
-            CreatedAt = episode.CreatedAt
+            CreatedAt = episode.CreatedAt,
+            InsightIds = episode.EpisodeInsights.Select(ei => ei.InsightId).ToList()
         });
     }
 }
