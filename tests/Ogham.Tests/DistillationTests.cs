@@ -138,4 +138,31 @@ public class DistillationTests : IDisposable
         using var read = _store.Fresh();
         Assert.Equal(insight.Id, read.EpisodeInsights.Single().InsightId);
     }
+    [Fact]
+    public async Task An_edit_or_redistil_through_a_stale_tracked_copy_sends_the_stored_row_back_to_pending()
+    {
+        var insight = _store.AddInsight("cache", [1, 0, 0]);
+        var episode = _store.AddEpisode("cache");
+        var service = new DistillationService(_store.Db, new ScriptedLlm(""), new BagEmbedder("cache"),
+            new InsightService(_store.Db, _config), _config);
+
+        foreach (var queue in new Func<Task>[]
+        {
+            () => new EpisodeService(_store.Db).UpdateAsync(episode.Id,
+                new("client", "cache stampede", "chose", "because", EscalationType.Autonomous, [])),
+            () => service.QueueRedistillAsync([episode.Id]),
+        })
+        {
+            using (var worker = _store.Fresh())
+            {
+                worker.Episodes.Single().DistillationStatus = DistillationStatus.Done;
+                worker.EpisodeInsights.Add(new EpisodeInsight { EpisodeId = episode.Id, InsightId = insight.Id });
+                worker.SaveChanges();
+            }
+            await queue();
+
+            using var read = _store.Fresh();
+            Assert.Equal(DistillationStatus.Pending, read.Episodes.Single().DistillationStatus);
+        }
+    }
 }

@@ -51,6 +51,9 @@ public sealed class DistillationService : IDistillationService
         }
 
         var episodes = await query.ToListAsync(ct);
+        // Tracked copies may be stale, so Pending is written against the stored status.
+        foreach (var episode in episodes)
+            await _db.Episodes.Entry(episode).ReloadAsync(ct);
         // Links are removed only for episodes that were actually found, which keeps the link
         // deletion and the status reset on the same set.
         var queued = episodes.Select(e => e.Id).ToList();
