@@ -161,7 +161,8 @@ public sealed class EpisodeService : IEpisodeService
             .Include(e => e.EpisodeTags)
             .FirstOrDefaultAsync(e => e.Id == episodeId, ct);
         if (episode is null) return null;
-        // A long-lived context may hold a copy the worker has since changed; compare with the stored row.
+        // A long-lived context may hold a copy the worker has since changed; compare with the
+        // stored row.
         await _db.Episodes.Entry(episode).ReloadAsync(ct);
 
         // Only these four fields mark the episode for redistillation; an EscalationType or tag
