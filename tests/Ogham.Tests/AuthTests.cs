@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Ogham.Tests;
 
@@ -138,6 +139,26 @@ public class FirstRunTests
         finally
         {
             Console.SetOut(console);
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task Skipping_an_update_keeps_the_other_stored_settings_of_a_commented_file()
+    {
+        var file = Path.Combine(AppContext.BaseDirectory, "appsettings.local.json");
+        await File.WriteAllTextAsync(file, "{\n  // written by hand\n  \"Ogham\": { \"Auth\": { \"AdminKey2\": \"kept-key\", }, },\n}");
+        try
+        {
+            using var host = new TestHost();
+            var writer = host.Services.GetRequiredService<Ogham.Api.Services.ISettingsWriterService>();
+            await writer.PatchUpdateDismissedVersionAsync("2.0.0");
+            var stored = await File.ReadAllTextAsync(file);
+            Assert.Contains("kept-key", stored);
+            Assert.Contains("2.0.0", stored);
+        }
+        finally
+        {
             File.Delete(file);
         }
     }

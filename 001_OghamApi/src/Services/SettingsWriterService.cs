@@ -156,15 +156,11 @@ public sealed class SettingsWriterService : ISettingsWriterService
         JsonObject root;
         if (File.Exists(path))
         {
-            try
-            {
-                var json = await File.ReadAllTextAsync(path);
-                // A file holding JSON null yields an empty root. Unparsable text or a non-object
-                // root also starts from an empty object, and the old contents are then
-                // overwritten.
-                root = JsonNode.Parse(json)?.AsObject() ?? [];
-            }
-            catch { root = new JsonObject(); }
+            var json = await File.ReadAllTextAsync(path);
+            // A file holding JSON null yields an empty root. Comments and trailing commas are
+            // read as the configuration reads them; unparsable text or a non-object root throws,
+            // so the file and memory stay as they were.
+            root = JsonNode.Parse(json, documentOptions: ReadOptions)?.AsObject() ?? [];
         }
         else
         {
@@ -204,4 +200,5 @@ public sealed class SettingsWriterService : ISettingsWriterService
 
 
     private static readonly JsonSerializerOptions WriteOptions = new() { WriteIndented = true };
+    internal static readonly JsonDocumentOptions ReadOptions = new() { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
 }

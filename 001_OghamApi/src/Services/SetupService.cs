@@ -143,14 +143,10 @@ public sealed class SetupService
         JsonObject root;
         if (File.Exists(path))
         {
-            try
-            {
-                var existing = await File.ReadAllTextAsync(path);
-                // Unparsable or non-object content is discarded, and the file is rebuilt from the
-                // values below.
-                root = JsonNode.Parse(existing)?.AsObject() ?? [];
-            }
-            catch { root = []; }
+            var existing = await File.ReadAllTextAsync(path);
+            // Read as the configuration reads it; unparsable or non-object content throws, and
+            // the file is left as it was.
+            root = JsonNode.Parse(existing, documentOptions: SettingsWriterService.ReadOptions)?.AsObject() ?? [];
         }
         else
         {

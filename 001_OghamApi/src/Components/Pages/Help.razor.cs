@@ -126,8 +126,9 @@ namespace Ogham.Api.Components.Pages
                 yield return "--Ogham:Host:AdminMcp=true";
                 yield return "--Ogham:Mcp:Transport=stdio";
                 yield return $"--Ogham:Database:Provider={Config.Database.Provider}";
-                // This is always written in the DataSource= form, using the path from DbPath.
-                yield return $"--Ogham:Database:ConnectionString=DataSource={DbPath}";
+                // A SQLite Data Source is written in the DataSource= form with the path from
+                // DbPath; any other connection string is passed on as configured.
+                yield return $"--Ogham:Database:ConnectionString={(DbPath == Config.Database.ConnectionString ? DbPath : $"DataSource={DbPath}")}";
                 yield return $"--Ogham:Auth:AdminKey1={AdminKey}";
                 if (Config.Llm.Enabled)
                 {

@@ -26,7 +26,7 @@ public class EpisodesController : ControllerBase
     /// <summary>
     /// Returns a single episode with full detail including outcome.
     /// </summary>
-    [HttpGet("{id:guid}")]
+    [HttpGet("{id:guid}", Name = "GetAgentEpisode")]
     [Authorize(Policy = "EpisodesRead")]
     public async Task<IActionResult> Get(Guid id, CancellationToken ct)
     {
@@ -161,9 +161,8 @@ public class EpisodesController : ControllerBase
 
         var result = await _episodeService.SubmitAsync(command, ct);
 
-        // A null action name points the Location at this same action's route, not at the Get
-        // endpoint.
-        return CreatedAtAction(null, new SubmitEpisodeResponse
+        // The Location names the Get endpoint of the new episode.
+        return CreatedAtRoute("GetAgentEpisode", new { id = result.EpisodeId }, new SubmitEpisodeResponse
         {
             EpisodeId = result.EpisodeId,
             Quality = result.Quality.ToString().ToLower()

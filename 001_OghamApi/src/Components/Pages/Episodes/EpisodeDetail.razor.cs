@@ -82,8 +82,9 @@ public partial class EpisodeDetail : ComponentBase
             var tags = _form.Tags.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
             var cmd = new UpdateEpisodeCommand(_form.ClientSystemName, _form.Situation, _form.DecisionChosenOption, _form.DecisionReasoning, _form.EscalationType, tags);
             var updated = await EpisodeSvc.UpdateAsync(_ep.Id, cmd);
-            // A null result keeps the previously loaded episode on screen.
-            if (updated is not null) _ep = updated;
+            // A null result means the episode is gone; the dialog stays open with the edits.
+            if (updated is null) { Snackbar.Add(L["Ep_NotFound"], Severity.Error); return; }
+            _ep = updated;
             Snackbar.Add(L["Ep_Updated"], Severity.Success);
             _showEdit = false;
         }

@@ -224,7 +224,7 @@ public partial class EpisodesList : ComponentBase
             var cmd = new UpdateEpisodeCommand(
                 _form.ClientSystemName, _form.Situation,
                 _form.DecisionChosenOption, _form.DecisionReasoning, _form.EscalationType, tags);
-            await EpisodeSvc.UpdateAsync(_editTarget.Id, cmd);
+            if (await EpisodeSvc.UpdateAsync(_editTarget.Id, cmd) is null) { Snackbar.Add(L["Ep_NotFound"], Severity.Error); return; }
             Snackbar.Add(L["Ep_Updated"], Severity.Success);
             _showEdit = false;
             await LoadAsync();

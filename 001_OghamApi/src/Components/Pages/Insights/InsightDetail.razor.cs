@@ -645,9 +645,9 @@ public class InsightDetail : ComponentBase
             var cmd = new UpdateInsightCommand(_form.Category, _form.SituationPattern, _form.Recommendation,
                 Math.Clamp(_form.ConfidencePercent / 100f, 0f, 1f), tags, "ui-admin");
             var updated = await InsightSvc.UpdateAsync(_insight.Id, cmd);
-            // A null result from the service keeps the insight already shown, while the success
-            // message and closing still happen.
-            if (updated is not null) _insight = updated;
+            // A null result means the insight is gone; the dialog stays open with the edits.
+            if (updated is null) { Snackbar.Add(L["Insight_NotFound"], Severity.Error); return; }
+            _insight = updated;
             Snackbar.Add(L["Insight_Updated"], Severity.Success);
             _showEdit = false;
         }

@@ -111,12 +111,12 @@ public partial class InsightsList
         await LoadAsync();
     }
 
-    private void ResetFilter()
+    private async Task ResetFilter()
     {
         _filterStatus = null;
         _filterCategory = null;
         _page = 1;
-        _ = LoadAsync();
+        await LoadAsync();
     }
 
     // ── Form ──────────────────────────────────────────────────────────────────
@@ -172,7 +172,7 @@ public partial class InsightsList
             }
             else
             {
-                await InsightSvc.UpdateAsync(_editTarget.Id, new(_form.Category, _form.SituationPattern, _form.Recommendation, confidence, tags, "ui-admin"));
+                if (await InsightSvc.UpdateAsync(_editTarget.Id, new(_form.Category, _form.SituationPattern, _form.Recommendation, confidence, tags, "ui-admin")) is null) { Snackbar.Add(L["Insight_NotFound"], Severity.Error); return; }
                 Snackbar.Add(L["Insight_Updated"], Severity.Success);
             }
             // Reached only after a successful save. On error the dialog stays open and keeps the
