@@ -196,6 +196,7 @@ public class AdminApiTests(ApiFixture fx) : IClassFixture<ApiFixture>
         var byTag = await Map("dimension=tag&granularity=week");
         Assert.Equal("week", byTag.Str("granularity"));
         Assert.Equal(2, Count(byTag, "heat"));
+        Assert.Equal(2, Count(await Map($"dimension=tag&from={DateTime.UtcNow.AddDays(-2):yyyy-MM-dd}"), "heat"));
         Assert.Equal(2, Count(await Map("dimension=insight&granularity=month"), "Heat map insight"));
         var fallback = await Map("dimension=planet");
         Assert.Equal("client", fallback.Str("dimension"));

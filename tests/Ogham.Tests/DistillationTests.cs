@@ -49,7 +49,10 @@ public class DistillationTests : IDisposable
         var existing = _store.AddInsight("retry", [0, 1, 0], confidence: 0.5f);
         var episode = _store.AddEpisode("request timeout");
 
-        var llm = await Distil(episode, """[{"situationPattern": "Transient failure", "recommendation": "retry later"}]""");
+        var llm = await Distil(episode, """
+            [{"situationPattern": "Transient failure", "recommendation": "retry later"},
+             {"situationPattern": "Flaky upstream", "recommendation": "retry with backoff"}]
+            """);
 
         Assert.Single(llm.Prompts);
         using var read = _store.Fresh();

@@ -268,7 +268,7 @@ public class ServiceRulesTests : IDisposable
     }
 
     [Fact]
-    public async Task Query_logs_filter_by_client_and_tag_after_counting_and_page_newest_first()
+    public async Task Query_logs_filter_by_client_and_tag_before_counting_and_page_newest_first()
     {
         var now = DateTime.UtcNow;
         AddLog(now.AddMinutes(-2), "a", "x");
@@ -276,8 +276,8 @@ public class ServiceRulesTests : IDisposable
         AddLog(now, "b", "x");
         var service = new QueryLogService(_store.Db);
 
-        var (tagged, total) = await service.ListAsync(new QueryLogFilter("a", "X", null, null, 1, 20));
-        Assert.Equal((2, 1), (total, tagged.Count));
+        var (tagged, total) = await service.ListAsync(new QueryLogFilter("a", "X", null, null, 1, 1));
+        Assert.Equal((1, 1), (total, tagged.Count));
         var (page, _) = await service.ListAsync(new QueryLogFilter("a", null, null, null, 0, 1));
         Assert.Equal(newest.Id, page.Single().Id);
     }

@@ -213,6 +213,8 @@ public sealed class DistillationService : IDistillationService
             if (nearDuplicates.Count > 0)
             {
                 var existing = nearDuplicates[0].Item1;
+                // A sibling from the same reply may have merged into it already; it counts once.
+                if (_db.EpisodeInsights.Local.Any(l => l.EpisodeId == episode.Id && l.InsightId == existing.Id)) return;
                 _db.EpisodeInsights.Add(new EpisodeInsight
                 {
                     EpisodeId = episode.Id,

@@ -339,7 +339,8 @@ public sealed class GraphDataService : IGraphDataService
         HashSet<(string, string)> tagEdges,
         Dictionary<string, int> tagCounts)
     {
-        foreach (var tag in tags)
+        // Tags are folded to lower case, as stored, so the edges name the one tag node.
+        foreach (var tag in tags.Select(t => t.ToLowerInvariant()))
         {
             // The count goes up only the first time a given (source, tag) pair is seen. A node
             // listing the same tag twice therefore adds 1 to the tag's count, not 2. The count is

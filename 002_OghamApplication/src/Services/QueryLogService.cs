@@ -27,9 +27,22 @@ public sealed class QueryLogService : IQueryLogService
         if (filter.To.HasValue)
             q = q.Where(l => l.Timestamp <= filter.To.Value);
 
-        // Total counts every row that matches the client and date filters. The tag filter further
-        // down never affects it.
-        var total = await q.CountAsync(ct);
+        // Tag filtering is JSON-based; EF Core SQLite + JSON translation can be
+        // flaky across providers, so it is applied client-side to every matching row, before the
+        // total and the page are taken.
+        List<QueryLog>? tagged = null;
+        if (!string.IsNullOrWhiteSpace(filter.Tag))
+        {
+            // The requested tag is lower-cased before the Contains check. A match therefore relies
+            // on FilterTags already being stored in lower case.
+            var tag = filter.Tag.ToLower();
+            tagged = (await q.OrderByDescending(l => l.Timestamp).ToListAsync(ct))
+                .Where(l => l.FilterTags is not null && l.FilterTags.Contains(tag))
+                .ToList();
+        }
+
+        // Total counts every row that matches the client, date and tag filters.
+        var total = tagged?.Count ?? await q.CountAsync(ct);
 
         // Page and size are clamped before building Skip: a page below 1 becomes 1, a size below 1
         // becomes 20, and a size above 100 is capped at 100. For example, page 3 with size 250
@@ -37,23 +50,13 @@ public sealed class QueryLogService : IQueryLogService
         var page = filter.Page < 1 ? 1 : filter.Page;
         var pageSize = filter.PageSize < 1 ? 20 : Math.Min(filter.PageSize, 100);
 
-        var pageItems = await q
+        var pageItems = tagged is not null
+            ? tagged.Skip((page - 1) * pageSize).Take(pageSize).ToList()
+            : await q
             .OrderByDescending(l => l.Timestamp)
             .Skip((page - 1) * pageSize)
             .Take(pageSize)
             .ToListAsync(ct);
-
-        // Tag filtering is JSON-based; EF Core SQLite + JSON translation can be
-        // flaky across providers, so apply it client-side after the SQL page.
-        if (!string.IsNullOrWhiteSpace(filter.Tag))
-        {
-            // The requested tag is lower-cased before the Contains check. A match therefore relies
-            // on FilterTags already being stored in lower case.
-            var tag = filter.Tag.ToLower();
-            pageItems = pageItems
-                .Where(l => l.FilterTags is not null && l.FilterTags.Contains(tag))
-                .ToList();
-        }
 
         var items = pageItems.Select(l => new QueryLogListItem(
             l.Id,
@@ -168,8 +171,8 @@ public sealed class QueryLogService : IQueryLogService
         var cursor = granularity switch
         {
             "month" => new DateTime(from.Year, from.Month, 1, 0, 0, 0, DateTimeKind.Utc),
-            "week" => from.Date.AddDays(-(int)from.DayOfWeek).ToUniversalTime(),
-            _ => from.Date.ToUniversalTime()      // "day" default
+            "week" => DateTime.SpecifyKind(from.Date.AddDays(-(int)from.DayOfWeek), DateTimeKind.Utc),
+            _ => DateTime.SpecifyKind(from.Date, DateTimeKind.Utc)      // "day" default
         };
 
         // The upper bound is inclusive. A bucket that starts exactly at the to value is still
