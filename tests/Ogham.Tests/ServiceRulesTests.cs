@@ -59,6 +59,16 @@ public class ServiceRulesTests : IDisposable
     }
 
     [Fact]
+    public async Task A_cancelled_translation_is_passed_on_and_the_input_is_translated_next_time()
+    {
+        const string german = "Wie soll ich die Verbindung zur Datenbank wiederholen?";
+        var translation = new LlmTranslationService(new ScriptedLlm("How should I retry the database connection?"));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => translation.NormalizeToEnglishAsync(german, new CancellationToken(true)));
+        Assert.Equal("How should I retry the database connection?", await translation.NormalizeToEnglishAsync(german));
+    }
+
+    [Fact]
     public async Task Episode_is_complete_only_with_situation_decision_reasoning_and_a_usable_tag()
     {
         var service = new EpisodeService(_store.Db);

@@ -85,6 +85,7 @@ public sealed class ScriptedLlm(string reply) : ILlmClient
 
     public Task<string> CompleteAsync(string prompt, CancellationToken ct = default)
     {
+        ct.ThrowIfCancellationRequested();
         Prompts.Add(prompt);
         return Task.FromResult(reply);
     }

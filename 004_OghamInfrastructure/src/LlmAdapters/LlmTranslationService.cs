@@ -113,14 +113,15 @@ public sealed class LlmTranslationService : ITranslationService
             // NoOpLlmClient produces.
             normalized = string.IsNullOrWhiteSpace(output) ? text : output.Trim();
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
-            // Every exception, including cancellation, falls back to the original text.
-            normalized = text;
+            // A failed call falls back to the original text for this call only, so the input is
+            // sent again next time; cancellation is passed on to the caller.
+            return text;
         }
 
-        // Fallback results are cached too, so a failed input is not sent again for this instance.
-        // Concurrent misses may each call the model; the last write wins.
+        // An empty reply's fallback is cached too, so that input is not sent again for this
+        // instance. Concurrent misses may each call the model; the last write wins.
         _cache[text] = normalized;
         return normalized;
     }

@@ -13,8 +13,8 @@ public sealed class OpenAiLlmClient : ILlmClient
 
     public OpenAiLlmClient(string apiKey, string model, string? baseUrl = null)
     {
-        // Any non-null baseUrl is used, so an empty string reaches new Uri.
-        if (baseUrl is not null)
+        // A blank baseUrl is ignored, as in the embedding client, and the default endpoint is used.
+        if (!string.IsNullOrWhiteSpace(baseUrl))
         {
             var options = new OpenAIClientOptions { Endpoint = new Uri(baseUrl) };
             _client = new ChatClient(model, new System.ClientModel.ApiKeyCredential(apiKey), options);
