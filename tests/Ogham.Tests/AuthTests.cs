@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
+using Ogham.Api.Services;
 
 namespace Ogham.Tests;
 
@@ -151,7 +152,7 @@ public class FirstRunTests
         try
         {
             using var host = new TestHost();
-            var writer = host.Services.GetRequiredService<Ogham.Api.Services.ISettingsWriterService>();
+            var writer = host.Services.GetRequiredService<ISettingsWriterService>();
             await writer.PatchUpdateDismissedVersionAsync("2.0.0");
             var stored = await File.ReadAllTextAsync(file);
             Assert.Contains("kept-key", stored);

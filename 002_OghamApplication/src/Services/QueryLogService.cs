@@ -27,9 +27,9 @@ public sealed class QueryLogService : IQueryLogService
         if (filter.To.HasValue)
             q = q.Where(l => l.Timestamp <= filter.To.Value);
 
-        // Tag filtering is JSON-based; EF Core SQLite + JSON translation can be
-        // flaky across providers, so it is applied client-side to every matching row, before the
-        // total and the page are taken.
+        // Tag filtering is JSON-based; EF Core SQLite + JSON translation can be flaky across
+        // providers, so it is applied client-side to every matching row, before the total and the
+        // page are taken.
         List<QueryLog>? tagged = null;
         if (!string.IsNullOrWhiteSpace(filter.Tag))
         {
@@ -50,9 +50,7 @@ public sealed class QueryLogService : IQueryLogService
         var page = filter.Page < 1 ? 1 : filter.Page;
         var pageSize = filter.PageSize < 1 ? 20 : Math.Min(filter.PageSize, 100);
 
-        var pageItems = tagged is not null
-            ? tagged.Skip((page - 1) * pageSize).Take(pageSize).ToList()
-            : await q
+        var pageItems = tagged?.Skip((page - 1) * pageSize).Take(pageSize).ToList() ?? await q
             .OrderByDescending(l => l.Timestamp)
             .Skip((page - 1) * pageSize)
             .Take(pageSize)
