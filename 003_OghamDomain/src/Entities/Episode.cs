@@ -40,14 +40,14 @@ public class Episode
     /// </summary>
     public string DecisionReasoning { get; set; } = string.Empty;
 
-    // Escalation (F6/F7)
+    // Escalation
     public EscalationType EscalationType { get; set; } = EscalationType.Autonomous;
     /// <summary>
     /// Expected only when EscalationType is Debate; nothing here ties the two together.
     /// </summary>
     public DebateTrace? DebateTrace { get; set; }
 
-    // Outcome (F5 — filled later)
+    // Outcome (filled later)
     public OutcomeResult? OutcomeResult { get; set; }
     /// <summary>
     /// The outcome fields stay null until an outcome is reported after the decision.
@@ -56,7 +56,7 @@ public class Episode
     public Dictionary<string, string>? OutcomeMetrics { get; set; }
     public DateTime? OutcomeObservedAt { get; set; }
 
-    // Human feedback (F5 — optional)
+    // Human feedback (optional)
     public HumanFeedbackRating? HumanFeedbackRating { get; set; }
     public string? HumanFeedbackComment { get; set; }
     /// <summary>
@@ -65,16 +65,16 @@ public class Episode
     public DateTime? HumanFeedbackTimestamp { get; set; }
     public string? HumanFeedbackReviewer { get; set; }
 
-    // Tags (F10 — populated by client or distillation)
+    // Tags (populated by client or distillation)
     public ICollection<EpisodeTag> EpisodeTags { get; set; } = new List<EpisodeTag>();
 
     // Authenticated user who submitted this episode (NULL when submitted with the shared key)
     public Guid? PatId { get; set; }
 
-    // Quality (F11 — scored by LLM at distillation time)
+    // Quality (set from the recorded fields and tags)
     public EpisodeQuality Quality { get; set; } = EpisodeQuality.Complete;
 
-    // Distillation (F4)
+    // Distillation
     public DistillationStatus DistillationStatus { get; set; } = DistillationStatus.Pending;
     /// <summary>
     /// No default is set here, so it stays at DateTime.MinValue unless whoever creates the episode
@@ -82,7 +82,7 @@ public class Episode
     /// </summary>
     public DateTime CreatedAt { get; set; }
 
-    // Embedding (F1) — nullable until pipeline runs (F4)
+    // Embedding — nullable until the pipeline runs
     public float[]? Embedding { get; set; }
 
     // Navigation

@@ -16,7 +16,7 @@ public class Insight
     /// </summary>
     public string? Keywords { get; set; }
 
-    // Scoring (F2/F3/F9)
+    // Scoring
     public float Confidence { get; set; }
     /// <summary>
     /// Both scores default to 0 until scoring sets them.
@@ -28,10 +28,10 @@ public class Insight
     /// </summary>
     public InsightStatus Status { get; set; } = InsightStatus.Proposed;
 
-    // Hit counter for fading analysis (F3)
+    // Hit counter for fading analysis
     public int AccessCount { get; set; }
 
-    // Tags (F10 — hot and cold patterns)
+    // Tags (hot and cold patterns)
     public ICollection<InsightTag> InsightTags { get; set; } = new List<InsightTag>();
 
     public DateTime CreatedAt { get; set; }
@@ -40,7 +40,7 @@ public class Insight
     /// </summary>
     public DateTime? LastAccessedAt { get; set; }
 
-    // Embedding (F1) — nullable until pipeline runs (F4)
+    // Embedding — nullable until the pipeline runs
     public float[]? Embedding { get; set; }
 
     // Navigation

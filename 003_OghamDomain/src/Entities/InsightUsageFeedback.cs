@@ -27,8 +27,8 @@ public class InsightUsageFeedback
     // Authenticated user (NULL when submitted with the shared key)
     public Guid? PatId { get; set; }
 
-    // Optional link to the /solve request that led to this feedback (for traceability, graded
-    // feedback ledger — R9)
+    // Optional link to the query that led to this feedback (for traceability, graded
+    // feedback ledger)
     public Guid? QueryLogId { get; set; }
 
     public Insight Insight { get; set; } = null!;

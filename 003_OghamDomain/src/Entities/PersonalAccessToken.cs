@@ -1,6 +1,6 @@
 namespace Ogham.Domain.Entities;
 
-/// Personal Access Token (F19) : clé individuelle d'accès à Ogham (une par personne, nominative).
+/// Personal Access Token : clé individuelle d'accès à Ogham (une par personne, nominative).
 /// Seul le hash SHA-256 de la clé brute est stocké. Le scope détermine les permissions — l'admin est
 /// une portée du même mécanisme, pas une table séparée ("administrateurs" sont côté Ogham des
 /// comptes comme les autres, autorisés plus largement).

@@ -8,7 +8,7 @@ public class Tag
     public Guid Id { get; set; }
     public string Value { get; set; } = string.Empty;
 
-    // Half-life override in days (null = use default). Used by F3 fading analysis.
+    // Half-life override in days (null = use default). Used by fading analysis.
     public int? HalfLifeDays { get; set; }
 
     // Navigation
