@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ogham.Domain.Entities;
+using Ogham.Domain.Enums;
 
 namespace Ogham.Application;
 
@@ -25,10 +26,10 @@ public static class RelevanceScoreCalculator
         foreach (var f in feedbacks)
             adjustment += f.Rating switch
             {
-                Domain.Enums.UsageFeedbackRating.Helpful => 0.05f,
-                Domain.Enums.UsageFeedbackRating.Partial => 0f,
-                Domain.Enums.UsageFeedbackRating.NotRelevant => -0.05f,
-                Domain.Enums.UsageFeedbackRating.Counterproductive => -0.1f,
+                UsageFeedbackRating.Helpful => 0.05f,
+                UsageFeedbackRating.Partial => 0f,
+                UsageFeedbackRating.NotRelevant => -0.05f,
+                UsageFeedbackRating.Counterproductive => -0.1f,
                 _ => 0f,
             };
         // Usage fills only the gap that recency leaves. For example, recency 0.5 and usage 0.4

@@ -1,5 +1,3 @@
-using Ogham.Domain.Entities;
-
 namespace Ogham.Application.Results;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using Ogham.Application.Configuration;
 using Ogham.Application.Interfaces;
 using Ogham.Application.Results;
-using Ogham.Domain.Entities;
+using Ogham.Domain.Enums;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.EntityFrameworkCore;
 
@@ -71,11 +71,11 @@ public sealed class ContributorScoreService : IContributorScoreService
                 .Select(l => l.ClientSystemName)
                 .FirstOrDefaultAsync(ct);
 
-            // Zero queries or zero injected items give a rate of 0, which avoids a division by
-            // zero. Example: 6 feedbacks over 3 queries with 2 injected each gives 6 / (3 * 2) =
+            // Zero queries or zero returned items give a rate of 0, which avoids a division by
+            // zero. Example: 6 feedbacks over 3 queries with 2 returned each gives 6 / (3 * 2) =
             // 1.0.
-            var enrichmentRate = stats.QueryCount > 0 && stats.AvgInjectedCount > 0
-                ? stats.InsightsUsefulCount / (stats.QueryCount * Math.Max(stats.AvgInjectedCount, 1f))
+            var feedbackRate = stats.QueryCount > 0 && stats.AvgReturnedCount > 0
+                ? stats.FeedbackCount / (stats.QueryCount * Math.Max(stats.AvgReturnedCount, 1f))
                 : 0f;
 
             summaries.Add(new ContributorSummary(
@@ -83,12 +83,12 @@ public sealed class ContributorScoreService : IContributorScoreService
                 PatName: pat.Name,
                 LastClientSystemName: lastClient,
                 EpisodeCount: stats.EpisodesCount,
-                CompleteEpisodeCount: stats.OutcomesCount,
-                OutcomeCount: stats.InsightsUsedHelpfulCount,
-                FeedbackCount: stats.InsightsUsefulCount,
+                CompleteEpisodeCount: stats.CompleteEpisodesCount,
+                OutcomeCount: stats.OutcomesCount,
+                FeedbackCount: stats.FeedbackCount,
                 QueryCount: stats.QueryCount,
                 QueriesWithoutFeedback: stats.QueryWithoutFeedback,
-                FeedbackRate: enrichmentRate,
+                FeedbackRate: feedbackRate,
                 ContributorScore: score,
                 FairUseApplies: pat.FairUseApplies,
                 CurrentStatus: status,
@@ -114,32 +114,29 @@ public sealed class ContributorScoreService : IContributorScoreService
         var stats = await ComputeStatsAsync(patId, ct);
         var w = _config.Weights;
 
-        // Each stat is multiplied by a weight whose name is shifted one step: outcomes use
-        // CompleteEpisode, helpful-insight usage uses Outcome, feedback uses Feedback. The weights
-        // are matched to the stats by position, so reordering either list changes the score.
         var scoreRaw =
             stats.EpisodesCount * w.Episode +
-            stats.OutcomesCount * w.CompleteEpisode +
-            stats.InsightsUsedHelpfulCount * w.Outcome +
-            stats.InsightsUsefulCount * w.Feedback -
+            stats.CompleteEpisodesCount * w.CompleteEpisode +
+            stats.OutcomesCount * w.Outcome +
+            stats.FeedbackCount * w.Feedback -
             stats.QueryWithoutFeedback * w.QueryWithoutFeedback;
 
         // Sigmoid: 1 / (1 + exp(-raw / 10))
         return (float)(1.0 / (1.0 + Math.Exp(-scoreRaw / 10.0)));
     }
 
-    private async Task<(int EpisodesCount, int OutcomesCount, int InsightsUsedHelpfulCount, int InsightsUsefulCount, int QueryCount, int QueryWithoutFeedback, float AvgInjectedCount)> ComputeStatsAsync(Guid patId, CancellationToken ct)
+    private async Task<(int EpisodesCount, int CompleteEpisodesCount, int OutcomesCount, int FeedbackCount, int QueryCount, int QueryWithoutFeedback, float AvgReturnedCount)> ComputeStatsAsync(Guid patId, CancellationToken ct)
     {
         var episodesCount = await _db.Episodes
             .CountAsync(e => e.PatId == patId, ct);
 
-        var outcomesCount = await _db.Episodes
-            .CountAsync(e => e.PatId == patId && (int)e.Quality == 0, ct);
+        var completeEpisodesCount = await _db.Episodes
+            .CountAsync(e => e.PatId == patId && e.Quality == EpisodeQuality.Complete, ct);
 
-        var insightsUsedHelpfulCount = await _db.Episodes
+        var outcomesCount = await _db.Episodes
             .CountAsync(e => e.PatId == patId && e.OutcomeResult != null, ct);
 
-        var insightsUsefulCount = await _db.InsightUsageFeedbacks
+        var feedbackCount = await _db.InsightUsageFeedbacks
             .CountAsync(f => f.PatId == patId, ct);
 
         var queryCount = await _db.QueryLogs
@@ -158,7 +155,7 @@ public sealed class ContributorScoreService : IContributorScoreService
 
         // AverageAsync throws on an empty sequence, so when there are no queries the value is
         // forced to 0 instead.
-        var avgInjectedCount = queryCount > 0
+        var avgReturnedCount = queryCount > 0
             ? (float)await _db.QueryLogs
                 .Where(l => l.PatId == patId)
                 .AverageAsync(l => (double)l.ReturnedCount, ct)
@@ -166,12 +163,12 @@ public sealed class ContributorScoreService : IContributorScoreService
 
         return (
             EpisodesCount: episodesCount,
+            CompleteEpisodesCount: completeEpisodesCount,
             OutcomesCount: outcomesCount,
-            InsightsUsedHelpfulCount: insightsUsedHelpfulCount,
-            InsightsUsefulCount: insightsUsefulCount,
+            FeedbackCount: feedbackCount,
             QueryCount: queryCount,
             QueryWithoutFeedback: queryWithoutFeedback,
-            AvgInjectedCount: avgInjectedCount
+            AvgReturnedCount: avgReturnedCount
         );
     }
 

@@ -8,7 +8,7 @@ using System.Text.Json;
 namespace Ogham.Application.Services;
 
 /// <summary>
-/// Turns an episode into insights: an episode close to an existing non-archived insight is linked
+/// Turns an episode into insights: an episode close to an existing non-invalidated insight is linked
 /// to it, and otherwise the text model proposes new ones. Nothing is persisted until the final
 /// SaveChangesAsync of DistillAsync.
 /// </summary>
@@ -94,11 +94,11 @@ public sealed class DistillationService : IDistillationService
         var episodeTags = await _db.EpisodeTags
             .Where(et => et.EpisodeId == episode.Id)
             .Include(et => et.Tag)
-            .Select(et => et.Tag!)
+            .Select(et => et.Tag)
             .ToListAsync(ct);
 
         // This is a deferred query and is not run here. The post-generation dedup search reuses
-        // it, so archived insights never absorb a merge.
+        // it, so invalidated insights never absorb a merge.
         var candidates = _db.Insights
             .Include(i => i.InsightTags)
                 .ThenInclude(it => it.Tag)
@@ -120,7 +120,7 @@ public sealed class DistillationService : IDistillationService
 
         if (similar.Count > 0)
         {
-            var existingInsight = similar[0].Item1;
+            var existingInsight = similar[0].Item;
             _db.EpisodeInsights.Add(new EpisodeInsight
             {
                 EpisodeId = episode.Id,
@@ -168,7 +168,7 @@ public sealed class DistillationService : IDistillationService
 
     /// <summary>
     /// Merges into the nearest existing insight when the generated text's own vector is within the
-    /// threshold. Otherwise it adds a Draft insight linked to the episode and to its tags.
+    /// threshold. Otherwise it adds a Proposed insight linked to the episode and to its tags.
     /// </summary>
     private async Task PersistDistilledInsightAsync(
         Episode episode,
@@ -212,7 +212,7 @@ public sealed class DistillationService : IDistillationService
 
             if (nearDuplicates.Count > 0)
             {
-                var existing = nearDuplicates[0].Item1;
+                var existing = nearDuplicates[0].Item;
                 // A sibling from the same reply may have merged into it already; it counts once.
                 if (_db.EpisodeInsights.Local.Any(l => l.EpisodeId == episode.Id && l.InsightId == existing.Id)) return;
                 _db.EpisodeInsights.Add(new EpisodeInsight

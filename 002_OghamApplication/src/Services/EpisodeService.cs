@@ -105,13 +105,13 @@ public sealed class EpisodeService : IEpisodeService
         }
 
         if (filter.EscalationType.HasValue)
-            query = query.Where(e => (int)e.EscalationType == (int)filter.EscalationType.Value);
+            query = query.Where(e => e.EscalationType == filter.EscalationType.Value);
 
         if (filter.Quality.HasValue)
-            query = query.Where(e => (int)e.Quality == (int)filter.Quality.Value);
+            query = query.Where(e => e.Quality == filter.Quality.Value);
 
         if (filter.DistillationStatus.HasValue)
-            query = query.Where(e => (int)e.DistillationStatus == (int)filter.DistillationStatus.Value);
+            query = query.Where(e => e.DistillationStatus == filter.DistillationStatus.Value);
 
         if (filter.FromDate.HasValue)
             query = query.Where(e => e.CreatedAt >= filter.FromDate.Value);
@@ -122,11 +122,9 @@ public sealed class EpisodeService : IEpisodeService
         if (!string.IsNullOrWhiteSpace(filter.Search))
         {
             var s = filter.Search.ToLower();
-            // Situation is nullable; the null-forgiving operator only silences the compiler, and
-            // the expression is translated to SQL rather than run in memory.
             query = query.Where(e =>
                 e.ClientSystemName.ToLower().Contains(s) ||
-                e.Situation!.ToLower().Contains(s));
+                e.Situation.ToLower().Contains(s));
         }
 
         // The total is counted before paging so it reflects every matching episode, not just this
@@ -197,7 +195,7 @@ public sealed class EpisodeService : IEpisodeService
         }
 
         // Same rule as DetermineQuality, applied to the updated values, so an edit can move an
-        // episode from Complete to Partial.
+        // episode from Complete to Incomplete.
         var hasEnoughContent = tags.Count > 0
             && !string.IsNullOrWhiteSpace(episode.Situation)
             && !string.IsNullOrWhiteSpace(episode.DecisionChosenOption)
@@ -266,7 +264,7 @@ public sealed class EpisodeService : IEpisodeService
 
     /// <summary>
     /// Complete only when situation, chosen option and reasoning are all non-blank and at least one
-    /// tag survived normalization; otherwise Partial.
+    /// tag survived normalization; otherwise Incomplete.
     /// </summary>
     private static EpisodeQuality DetermineQuality(SubmitEpisodeCommand cmd, int tagCount)
     {

@@ -55,8 +55,8 @@ public sealed class FeedbackService : IFeedbackService
         };
 
         // Ratings move confidence by fixed steps and clamp to 0..1, so ratings past a bound are
-        // lost: an item at 0.99 rated Helpful stays at 1.0, and one at 0.03 rated Outdated drops
-        // to 0, not -0.02.
+        // lost: an item at 0.99 rated Helpful stays at 1.0, and one at 0.03 rated
+        // Counterproductive drops to 0, not -0.02.
         insight.Confidence = Math.Clamp(insight.Confidence + confidenceAdjustment, 0f, 1f);
 
         // The feedback is also added to the loaded collection so the relevance recalculation sees

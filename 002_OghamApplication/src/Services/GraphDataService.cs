@@ -151,7 +151,7 @@ public sealed class GraphDataService : IGraphDataService
         {
             var insightGuids = insights.Select(i => i.Id).ToList();
             var links = await _db.EpisodeInsights
-                .Include(ei => ei.Episode).ThenInclude(e => e!.EpisodeTags).ThenInclude(et => et.Tag)
+                .Include(ei => ei.Episode).ThenInclude(e => e.EpisodeTags).ThenInclude(et => et.Tag)
                 .Where(ei => insightGuids.Contains(ei.InsightId))
                 .ToListAsync(ct);
 
@@ -200,7 +200,7 @@ public sealed class GraphDataService : IGraphDataService
             case "insight" when Guid.TryParse(nodeId, out var insightGuid) && opts.CanReadEpisodes:
             {
                 var episodes = await _db.EpisodeInsights
-                    .Include(ei => ei.Episode).ThenInclude(e => e!.EpisodeTags).ThenInclude(et => et.Tag)
+                    .Include(ei => ei.Episode).ThenInclude(e => e.EpisodeTags).ThenInclude(et => et.Tag)
                     .Where(ei => ei.InsightId == insightGuid)
                     .ToListAsync(ct);
 
@@ -288,7 +288,7 @@ public sealed class GraphDataService : IGraphDataService
                     .ToListAsync(ct);
 
                 foreach (var link in links)
-                    results.Add(new RelatedItem(link.Episode!.Id.ToString(), "episode",
+                    results.Add(new RelatedItem(link.Episode.Id.ToString(), "episode",
                         Shorten(link.Episode.Situation), "provenance", 0.5));
                 break;
             }

@@ -39,7 +39,7 @@ public sealed class InsightService : IInsightService
         }
 
         if (filter.Category is not null)
-            query = query.Where(i => ((int)i.Category) == (int)filter.Category.Value);
+            query = query.Where(i => i.Category == filter.Category.Value);
 
         // The total is counted before paging so callers get the full match count alongside one
         // page. With Page 1 the offset is 0; Page 3 with PageSize 20 skips 40.
@@ -68,7 +68,7 @@ public sealed class InsightService : IInsightService
     {
         var tags = await ResolveTagsAsync(command.Tags, ct);
 
-        // New insights start with full relevance and Active status, and their confidence is
+        // New insights start with full relevance and Validated status, and their confidence is
         // clamped to the range 0 to 1.
         var insight = new Insight
         {
@@ -130,7 +130,7 @@ public sealed class InsightService : IInsightService
             action = AuditAction.Corrected;
         }
 
-        // Validation always makes the insight Active before the score is recomputed, so it can
+        // Validation always makes the insight Validated before the score is recomputed, so it can
         // drop straight to Fading again in the same call if the new score is below the threshold.
         insight.Status = InsightStatus.Validated;
         // Each validation raises confidence by 0.15 and caps it at 1, so an insight at 0.9 ends at
@@ -197,9 +197,9 @@ public sealed class InsightService : IInsightService
         insight.RelevanceScore = RelevanceScoreCalculator.Calculate(
             insight, tags, feedbacks, _config.Decay.DefaultHalfLifeDays);
 
-        // Only Active and Fading move between each other here; Draft and Invalidated keep their
-        // status whatever the score. A score exactly at the threshold counts as Active, so an
-        // insight that drops below it and comes back up to it returns to Active.
+        // Only Validated and Fading move between each other here; Proposed and Invalidated keep
+        // their status whatever the score. A score exactly at the threshold counts as Validated,
+        // so an insight that drops below it and comes back up to it returns to Validated.
         if (insight.Status == InsightStatus.Validated && insight.RelevanceScore < _config.Decay.FadingThreshold)
             insight.Status = InsightStatus.Fading;
         else if (insight.Status == InsightStatus.Fading && insight.RelevanceScore >= _config.Decay.FadingThreshold)
@@ -218,8 +218,8 @@ public sealed class InsightService : IInsightService
         // The total is the sum of all status groups, so it also counts any status that is not
         // broken out below.
         var totalInsights = statusCounts.Sum(x => x.Count);
-        var draft = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Proposed)?.Count ?? 0;
-        var active = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Validated)?.Count ?? 0;
+        var proposed = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Proposed)?.Count ?? 0;
+        var validated = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Validated)?.Count ?? 0;
         var fading = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Fading)?.Count ?? 0;
         var invalidated = statusCounts.FirstOrDefault(x => x.Status == InsightStatus.Invalidated)?.Count ?? 0;
 
@@ -239,7 +239,7 @@ public sealed class InsightService : IInsightService
             .Select(i => new InsightUsage(i.Id, i.SituationPattern, i.AccessCount))
             .ToListAsync(ct);
 
-        return new StatsResult(totalEpisodes, totalInsights, draft, active, fading, invalidated, topTags, topInsightsUsage);
+        return new StatsResult(totalEpisodes, totalInsights, proposed, validated, fading, invalidated, topTags, topInsightsUsage);
     }
 
     public async Task<(int Linked, int AlreadyLinked, int NotFound)> LinkEpisodesAsync(

@@ -226,7 +226,7 @@ public sealed class QueryLogService : IQueryLogService
         return tags.Select(tag =>
         {
             var counts = new int[dates.Count];
-            foreach (var log in logs.Where(l => l.FilterTags is not null && l.FilterTags!.Contains(tag)))
+            foreach (var log in logs.Where(l => l.FilterTags is not null && l.FilterTags.Contains(tag)))
             {
                 var idx = BucketIndex(dates, log.Timestamp, filter.Granularity);
                 // A timestamp with no matching bucket is dropped instead of indexing out of range.

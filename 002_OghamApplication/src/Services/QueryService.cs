@@ -103,7 +103,7 @@ public sealed class QueryService : IQueryService
         }
 
         if (command.FilterCategory.HasValue)
-            candidateQuery = candidateQuery.Where(i => (int)i.Category == (int)command.FilterCategory.Value);
+            candidateQuery = candidateQuery.Where(i => i.Category == command.FilterCategory.Value);
 
         if (command.FilterEscalationType.HasValue)
         {
@@ -218,7 +218,7 @@ public sealed class QueryService : IQueryService
             // FilterStatus is logged only when the caller sent one; defaults from config are not
             // recorded. The same holds for the limit and minimum score, which are logged as
             // requested, not as applied after fair use.
-            var log = new Ogham.Domain.Entities.QueryLog
+            var log = new QueryLog
             {
                 Id = queryLogId.Value,
                 Timestamp = DateTime.UtcNow,
@@ -233,7 +233,7 @@ public sealed class QueryService : IQueryService
                 MinEffectiveScore = command.MinEffectiveScore,
                 CandidateCount = candidateCount,
                 ReturnedCount = insightMatches.Count,
-                ReturnedInsights = insightMatches.Select(i => new Ogham.Domain.Entities.QueryLogInsight
+                ReturnedInsights = insightMatches.Select(i => new QueryLogInsight
                 {
                     InsightId = i.InsightId,
                     FinalScore = i.FinalScore,
@@ -420,7 +420,7 @@ public sealed class QueryService : IQueryService
         var insightMatches = insightScored
             .Select(r =>
             {
-                var (scored, effective) = ScoreInsight(r.Item, r.SemanticScore, r.LexicalScore, semWeight, lexWeight);
+                var (finalScore, effective) = ScoreInsight(r.Item, r.SemanticScore, r.LexicalScore, semWeight, lexWeight);
                 return new InsightMatch(
                     r.Item.Id,
                     r.Item.Category,
@@ -432,7 +432,7 @@ public sealed class QueryService : IQueryService
                     r.Item.Status,
                     Tags: r.Item.InsightTags.Select(it => it.Tag.Value).ToList(),
                     SourceEpisodeCount: r.Item.EpisodeInsights.Count,
-                    FinalScore: scored,
+                    FinalScore: finalScore,
                     SemanticSimilarity: r.SemanticScore,
                     LexicalScore: r.LexicalScore);
             })

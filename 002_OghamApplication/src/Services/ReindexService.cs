@@ -69,9 +69,7 @@ public sealed class ReindexService : IReindexService
             // a null vector and is picked up again on the next unforced run.
             try
             {
-                var text = EmbeddingText.ForEpisode(episode);
-                var vec = await _embedder.EmbedAsync(text, ct);
-                episode.Embedding = vec;
+                episode.Embedding = await _embedder.EmbedAsync(EmbeddingText.ForEpisode(episode), ct);
                 episodesIndexed++;
             }
             catch (Exception ex)
@@ -94,9 +92,7 @@ public sealed class ReindexService : IReindexService
             ct.ThrowIfCancellationRequested();
             try
             {
-                var text = EmbeddingText.ForInsight(insight);
-                var vec = await _embedder.EmbedAsync(text, ct);
-                insight.Embedding = vec;
+                insight.Embedding = await _embedder.EmbedAsync(EmbeddingText.ForInsight(insight), ct);
                 insightsIndexed++;
             }
             catch (Exception ex)
