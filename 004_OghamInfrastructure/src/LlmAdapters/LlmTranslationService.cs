@@ -3,8 +3,8 @@ using Ogham.Application.Interfaces;
 namespace Ogham.Infrastructure.LlmAdapters;
 
 /// <summary>
-/// LLM-Fallback-Übersetzer analog <c>k.translate(..., language="en")</c>
-/// (utils.py:322-324). Verhalten bewusst übernommen: jede Exception liefert
+/// LLM-Fallback-Übersetzer analog <c>k.translate(..., language="en")</c>.
+/// Verhalten bewusst übernommen: jede Exception liefert
 /// den Originaltext; das Ergebnis wird pro Eingabe zwischengespeichert.
 /// </summary>
 public sealed class LlmTranslationService : ITranslationService

@@ -3,8 +3,7 @@ using Ogham.Application.Interfaces;
 namespace Ogham.Infrastructure.LlmAdapters;
 
 /// <summary>
-/// Genau der Python-Ausfall: kein Key → nullifizierter Client → Pfad ohne
-/// Embeddings (utils.py:243-249).
+/// Kein Key → nullifizierter Client → Pfad ohne Embeddings.
 /// </summary>
 public sealed class NoOpEmbeddingClient : IEmbeddingClient
 {

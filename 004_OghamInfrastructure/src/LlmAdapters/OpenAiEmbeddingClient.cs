@@ -5,7 +5,7 @@ using OpenAI.Embeddings;
 namespace Ogham.Infrastructure.LlmAdapters;
 
 /// <summary>
-/// Embeddings via die offizielle .NET-SDK (direkter Port des Python-Clients).
+/// Embeddings via die offizielle .NET-SDK.
 /// <paramref name="baseUrl"/> hält einen Proxy-/Shim-Endpunkt
 /// transparent nutzbar.
 /// </summary>

@@ -27,7 +27,7 @@ public abstract class OghamDbContext : DbContext, IOghamDb
     protected static readonly ValueComparer<float[]> EmbeddingComparer =
         new(
             (a, b) => a != null && b != null && a.SequenceEqual(b),
-            v => v == null ? 0 : OhianBlobHelpers.ComputeEmbeddingStatus(v, v.Length),
+            v => v == null ? 0 : EmbeddingHelpers.ComputeEmbeddingHash(v, v.Length),
             v => v == null ? null : (float[])v.Clone());
 
     protected OghamDbContext(DbContextOptions options) : base(options) { }
