@@ -28,7 +28,7 @@ public class HealthController : ControllerBase
     {
         var report = await _healthCheckService.CheckHealthAsync(ct);
         // Degraded counts as not ready, so traffic is held back until every check reports Healthy.
-        var statusCode = report.Status == HealthStatus.Healthy ? 200 : 503;
+        var statusCode = report.Status == HealthStatus.Healthy ? StatusCodes.Status200OK : StatusCodes.Status503ServiceUnavailable;
 
         // The per-check breakdown goes into the 503 body as well, so a failing probe shows which
         // check caused it.

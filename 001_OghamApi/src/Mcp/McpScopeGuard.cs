@@ -4,8 +4,8 @@ using Microsoft.AspNetCore.Http;
 namespace Ogham.Api.Mcp;
 
 /// <summary>
-/// Scope enforcement for the Ogham MCP tools. Tools stay tenant-agnostic
-/// on purpose — they just forward their bound connection to the existing application services.
+/// Scope enforcement for the Ogham MCP tools. Tools hold no per-caller state on purpose — they
+/// just call the existing application services.
 /// The one per-tool rule is scope: the PAT a tool is invoked with must carry the scope
 /// the tool needs.
 /// </summary>

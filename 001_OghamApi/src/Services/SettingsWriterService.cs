@@ -194,8 +194,8 @@ public sealed class SettingsWriterService : ISettingsWriterService
         await File.WriteAllTextAsync(path, root.ToJsonString(WriteOptions));
 
         // Reload the configuration so the new values apply without an app restart.
-        if (_configuration is IConfigurationRoot root2)
-            root2.Reload();
+        if (_configuration is IConfigurationRoot configurationRoot)
+            configurationRoot.Reload();
     }
 
 

@@ -14,12 +14,6 @@ namespace Ogham.Api.Components.Layout;
 /// </summary>
 public class UpdateBanner : ComponentBase, IDisposable
 {
-    private const string UpdateIcon =
-        "<path d=\"M0 .5h24v24H0z\" fill=\"none\"/><path d=\"M12 16.5l4-4h-3v-9h-2v9H8l4 4zm9-13h-6v1.99h6v14.03H3V5.49h6V3.5H3c-1.1 0-2 .9-2 2v14c0 1.1.9 2 2 2h18c1.1 0 2-.9 2-2v-14c0-1.1-.9-2-2-2z\"/>";
-
-    private const string DownloadIcon =
-        "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><path d=\"M5,20h14v-2H5V20z M19,9h-4V3H9v6H5l7,7L19,9z\"/></g>";
-
     [Inject]
     private IStringLocalizer<SharedResources> L { get; set; } = default!;
 
@@ -35,14 +29,14 @@ public class UpdateBanner : ComponentBase, IDisposable
     /// </summary>
     private bool _dismissedThisSession;
 
-    private bool _show =>
+    private bool IsVisible =>
         Updates.UpdateAvailable && !_dismissedThisSession;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Returning before any frame is opened leaves an empty render. The banner can reappear on
         // a later render once the state changes.
-        if (!_show)
+        if (!IsVisible)
             return;
 
         // Sequence numbers are fixed literals. Blazor's diffing needs each source position to keep
@@ -65,7 +59,7 @@ public class UpdateBanner : ComponentBase, IDisposable
         builder.AddAttribute(9, "style", "gap:.75rem");
 
         builder.OpenComponent<MudIcon>(10);
-        builder.AddComponentParameter(11, "Icon", UpdateIcon);
+        builder.AddComponentParameter(11, "Icon", Icons.Material.Filled.SystemUpdateAlt);
         builder.CloseComponent();
         builder.AddMarkupContent(12, "\n            ");
 
@@ -89,7 +83,7 @@ public class UpdateBanner : ComponentBase, IDisposable
             builder.AddComponentParameter(20, "Color", Color.Primary);
             builder.AddComponentParameter(21, "Href", Updates.DownloadUrl);
             builder.AddComponentParameter(22, "Target", "_blank");
-            builder.AddComponentParameter(23, "StartIcon", DownloadIcon);
+            builder.AddComponentParameter(23, "StartIcon", Icons.Material.Filled.Download);
             builder.AddAttribute(24, "ChildContent",
                 (RenderFragment)(b => b.AddContent(25, (string)L["Update_Download"])));
             builder.CloseComponent();
@@ -111,8 +105,8 @@ public class UpdateBanner : ComponentBase, IDisposable
         builder.AddComponentParameter(34, "Size", Size.Small);
         builder.AddComponentParameter(35, "Variant", Variant.Text);
         // EventCallback created with this component re-renders it after the handler runs. That is
-        // why LaterAsync needs no StateHasChanged.
-        builder.AddComponentParameter(36, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, LaterAsync));
+        // why Later needs no StateHasChanged.
+        builder.AddComponentParameter(36, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Later));
         builder.AddAttribute(37, "ChildContent",
             (RenderFragment)(b => b.AddContent(38, (string)L["Update_Later"])));
         builder.CloseComponent();
@@ -143,7 +137,7 @@ public class UpdateBanner : ComponentBase, IDisposable
         _ = InvokeAsync(StateHasChanged);
     }
 
-    private void LaterAsync()
+    private void Later()
     {
         _dismissedThisSession = true;
     }

@@ -25,13 +25,6 @@ public class ApiKeys : ComponentBase
     [Inject] private ISnackbar Snackbar { get; set; } = null!;
     [Inject] private IPatService PatSvc { get; set; } = null!;
 
-    private const string AddIcon =
-        "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>";
-    private const string KeyIcon =
-        "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><path d=\"M21,10h-8.35C11.83,7.67,9.61,6,7,6c-3.31,0-6,2.69-6,6s2.69,6,6,6c2.61,0,4.83-1.67,5.65-4H13l2,2l2-2l2,2l4-4.04L21,10z M7,15c-1.65,0-3-1.35-3-3c0-1.65,1.35-3,3-3s3,1.35,3,3C10,13.65,8.65,15,7,15z\"/></g>";
-    private const string BlockIcon =
-        "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zM4 12c0-4.42 3.58-8 8-8 1.85 0 3.55.63 4.9 1.69L5.69 16.9C4.63 15.55 4 13.85 4 12zm8 8c-1.85 0-3.55-.63-4.9-1.69L18.31 7.1C19.37 8.45 20 10.15 20 12c0 4.42-3.58 8-8 8z\"/>";
-
     private bool _loading = true;
     private List<PersonalAccessToken> _pats = [];
     private string _newName = string.Empty;
@@ -196,7 +189,7 @@ public class ApiKeys : ComponentBase
                         item.OpenComponent<MudButton>(65);
                         item.AddComponentParameter(66, "Variant", Variant.Filled);
                         item.AddComponentParameter(67, "Color", Color.Primary);
-                        item.AddComponentParameter(68, "StartIcon", AddIcon);
+                        item.AddComponentParameter(68, "StartIcon", Icons.Material.Filled.Add);
                         item.AddComponentParameter(69, "OnClick",
                             EventCallback.Factory.Create<MouseEventArgs>(this, CreateAsync));
                         item.AddComponentParameter(70, "Disabled", _saving);
@@ -217,7 +210,7 @@ public class ApiKeys : ComponentBase
         b.OpenComponent<MudAlert>(0);
         b.AddComponentParameter(1, "Severity", Severity.Success);
         b.AddComponentParameter(2, "Class", "mb-4");
-        b.AddComponentParameter(3, "Icon", KeyIcon);
+        b.AddComponentParameter(3, "Icon", Icons.Material.Filled.Key);
         b.AddAttribute(4, "ChildContent", (RenderFragment)(alert =>
         {
             alert.OpenComponent<MudText>(5);
@@ -247,7 +240,7 @@ public class ApiKeys : ComponentBase
     private RenderFragment KeyGrid => b =>
     {
         b.OpenComponent<MudDataGrid<PersonalAccessToken>>(0);
-        b.AddComponentParameter(1, "Items", (IEnumerable<PersonalAccessToken>)_pats);
+        b.AddComponentParameter(1, "Items", _pats);
         b.AddComponentParameter(2, "Hover", true);
         b.AddAttribute(3, "Columns", (RenderFragment)(cols =>
         {
@@ -267,8 +260,8 @@ public class ApiKeys : ComponentBase
                 foreach (var scope in context.Item.Scopes.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
                     cell.OpenComponent<MudChip<string>>(12);
-                    cell.AddComponentParameter(13, "Size", (Size?)Size.Small);
-                    cell.AddComponentParameter(14, "Color", (Color?)ScopeColor(scope));
+                    cell.AddComponentParameter(13, "Size", Size.Small);
+                    cell.AddComponentParameter(14, "Color", ScopeColor(scope));
                     cell.AddAttribute(15, "ChildContent", (RenderFragment)(t => t.AddContent(16, scope)));
                     cell.CloseComponent();
                 }
@@ -289,8 +282,8 @@ public class ApiKeys : ComponentBase
                 cell.AddAttribute(24, "ChildContent", (RenderFragment)(tip =>
                 {
                     tip.OpenComponent<MudChip<string>>(25);
-                    tip.AddComponentParameter(26, "Size", (Size?)Size.Small);
-                    tip.AddComponentParameter(27, "Color", (Color?)(context.Item.FairUseApplies ? Color.Default : Color.Success));
+                    tip.AddComponentParameter(26, "Size", Size.Small);
+                    tip.AddComponentParameter(27, "Color", context.Item.FairUseApplies ? Color.Default : Color.Success);
                     tip.AddAttribute(28, "ChildContent", (RenderFragment)(t => t.AddContent(29, context.Item.FairUseApplies ? "Aktiv" : "Exempt")));
                     tip.CloseComponent();
                 }));
@@ -324,7 +317,7 @@ public class ApiKeys : ComponentBase
                 cell.AddComponentParameter(46, "Variant", Variant.Outlined);
                 cell.AddComponentParameter(47, "Color", Color.Error);
                 cell.AddComponentParameter(48, "Size", Size.Small);
-                cell.AddComponentParameter(49, "StartIcon", BlockIcon);
+                cell.AddComponentParameter(49, "StartIcon", Icons.Material.Filled.Block);
                 cell.AddComponentParameter(50, "OnClick",
                     EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                     {

@@ -134,8 +134,8 @@ public class HeatMap : ComponentBase
                         item.AddComponentParameter(77, "Variant", Variant.Outlined);
                         item.AddComponentParameter(78, "Clearable", true);
                         item.AddComponentParameter(79, "Date", _from);
-                        // Binds the picker's nullable date, and clearing it sets _to to null,
-                        // which LoadAsync replaces with the current time.
+                        // Binds the picker's nullable date, and clearing it sets _from to null,
+                        // which LoadAsync replaces with 30 days before the current time.
                         item.AddComponentParameter(80, "DateChanged",
                             EventCallback.Factory.Create<DateTime?>(this, (DateTime? value) => _from = value));
                         item.CloseComponent();
@@ -170,7 +170,7 @@ public class HeatMap : ComponentBase
                         // The button is disabled while _loading is set, which keeps a second click
                         // from starting an overlapping load.
                         item.AddComponentParameter(101, "OnClick",
-                            EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(LoadAsync)));
+                            EventCallback.Factory.Create<MouseEventArgs>(this, LoadAsync));
                         item.AddComponentParameter(102, "Disabled", _loading);
                         item.AddAttribute(103, "ChildContent", (RenderFragment)(button =>
                         {
@@ -246,7 +246,7 @@ public class HeatMap : ComponentBase
                         content.OpenComponent<ApexChart<HeatmapPoint>>(135);
                         content.AddComponentParameter(136, "Title", "");
                         content.AddComponentParameter(137, "Options", _chartOptions);
-                        content.AddComponentParameter(138, "Height", (object)500);
+                        content.AddComponentParameter(138, "Height", 500);
                         content.AddAttribute(139, "ChildContent", (RenderFragment)(chart =>
                         {
                             foreach (var series in _apexSeries)
@@ -255,7 +255,7 @@ public class HeatMap : ComponentBase
                                 // matches series to the previous render by position, and a changed
                                 // order updates existing series in place.
                                 chart.OpenComponent<ApexPointSeries<HeatmapPoint>>(140);
-                                chart.AddComponentParameter(141, "Items", (IEnumerable<HeatmapPoint>)series.Points);
+                                chart.AddComponentParameter(141, "Items", series.Points);
                                 chart.AddComponentParameter(142, "Name", series.Label);
                                 chart.AddComponentParameter(143, "SeriesType", SeriesType.Heatmap);
                                 // Cells are placed on the x axis by their "MM-dd" label and

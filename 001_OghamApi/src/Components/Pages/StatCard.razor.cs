@@ -13,7 +13,7 @@ public class StatCard : ComponentBase
     /// <summary>
     /// Path(s) SVG de l'icône (passés à MudIcon).
     /// </summary>
-    [Parameter] public string Icon { get; set; } = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm1 15h-2v-6h2v6zm0-8h-2V7h2v2z\"/>";
+    [Parameter] public string Icon { get; set; } = Icons.Material.Filled.Info;
     /// <summary>
     /// Tints both the icon and the value; the caption keeps its own colour.
     /// </summary>

@@ -46,7 +46,7 @@ public class EpisodesController : ControllerBase
         if (!string.IsNullOrEmpty(quality) && Enum.TryParse<EpisodeQuality>(quality, true, out var pQuality))
             eq = pQuality;
 
-        // Status and Search are never set by this endpoint. Page and pageSize go to the service
+        // DistillationStatus and Search are never set by this endpoint. Page and pageSize go to the service
         // unchecked.
         var filter = new EpisodeListFilter(
             Tags: tagList?.Count > 0 ? tagList : null,

@@ -26,19 +26,19 @@ public class HeatmapController : ControllerBase
         [FromQuery] string granularity = "day", // day | week | month
         CancellationToken ct = default)
     {
-        // Validar dimension
+        // Validate dimension
         var validDimensions = new[] { "tag", "insight", "client" };
         // An unknown value falls back to "client" instead of being rejected. The check is
         // case-sensitive, so "Tag" also becomes "client".
         if (!validDimensions.Contains(dimension))
             dimension = "client";
 
-        // Validar granularity
+        // Validate granularity
         var validGranularities = new[] { "day", "week", "month" };
         if (!validGranularities.Contains(granularity))
             granularity = "day";
 
-        // Period default: ultimos 30 dias
+        // Period default: last 30 days
         var fromDate = from ?? DateTime.UtcNow.AddDays(-30);
         var toDate = to ?? DateTime.UtcNow;
         // An inverted range is replaced by the 30 days ending at toDate. The caller's from value

@@ -134,7 +134,7 @@ public class ImportExportController : ControllerBase
                     : InsightCategory.Operational;
 
                 // Id, RelevanceScore and Status from the file are not passed on. Every imported
-                // lesson is attributed to "import".
+                // insight is attributed to "import".
                 await _insightService.CreateAsync(new CreateInsightCommand(
                     Category: category,
                     SituationPattern: dto.SituationPattern,

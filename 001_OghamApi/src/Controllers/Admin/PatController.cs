@@ -64,7 +64,7 @@ public class PatController : ControllerBase
         {
             // The 403 is returned as ProblemDetails, while the other errors use an { error }
             // object.
-            return Problem(ex.Message, statusCode: 403);
+            return Problem(ex.Message, statusCode: StatusCodes.Status403Forbidden);
         }
         catch (ArgumentException ex)
         {

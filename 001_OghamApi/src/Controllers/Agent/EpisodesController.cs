@@ -86,11 +86,11 @@ public class EpisodesController : ControllerBase
             return BadRequest(new { error = "Situation is required." });
 
         // Prefers the clientSystem claim and falls back to the name claim. Either can be missing,
-        // which leaves the agent id null.
+        // which leaves the client system name null.
         var clientSystemName = User.FindFirst("clientSystem")?.Value
                                ?? User.FindFirst(ClaimTypes.Name)?.Value;
 
-        var q = new QueryEpisodesCommand(
+        var command = new QueryEpisodesCommand(
             Situation: request.Situation,
             ClientSystemName: clientSystemName,
             ClientInstanceId: null,
@@ -98,7 +98,7 @@ public class EpisodesController : ControllerBase
             Limit: request.Limit,
             MinRelevance: request.MinRelevance);
 
-        var result = await _queryService.QueryEpisodesAsync(q, ct);
+        var result = await _queryService.QueryEpisodesAsync(command, ct);
 
         // Max over an empty sequence throws, so an empty result uses 0 as the maximum.
         var maxRelevance = result.Episodes.Count > 0

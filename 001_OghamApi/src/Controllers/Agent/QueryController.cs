@@ -31,15 +31,15 @@ public class QueryController : ControllerBase
         if (string.IsNullOrWhiteSpace(request.Situation))
             return BadRequest(new { message = "Situation is required." });
 
-        // The clientSystem claim takes precedence and the Name claim is the fallback. The agent id
-        // stays null when neither claim is present.
-        var agentId = User.FindFirst("clientSystem")?.Value
+        // The clientSystem claim takes precedence and the Name claim is the fallback. The client
+        // system name stays null when neither claim is present.
+        var clientSystemName = User.FindFirst("clientSystem")?.Value
             ?? User.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value;
 
         // A missing Filters object leaves every filter null.
         var command = new QueryCommand(
             Situation: request.Situation,
-            ClientSystemName: agentId,
+            ClientSystemName: clientSystemName,
             ClientInstanceId: null,
             FilterTags: request.Filters?.Tags,
             FilterCategory: request.Filters?.Category,

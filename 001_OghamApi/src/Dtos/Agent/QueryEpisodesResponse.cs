@@ -37,10 +37,10 @@ public sealed class EpisodeMatchDto
     /// <summary>Attached tags.</summary>
     public List<string> Tags { get; set; } = new();
 
-    /// <summary>Normalized relevance score (0.0–1.0).</summary>
+    /// <summary>Relevance score (0.0–1.0).</summary>
     public float MatchRelevanceScore { get; set; }
 
-    /// <summary>Normalized retrieval similarity (0.0–1.0).</summary>
+    /// <summary>Relevance divided by the top match's relevance (0.0–1.0).</summary>
     public float NormalizedRelevance { get; set; }
 
     /// <summary>Quality score.</summary>

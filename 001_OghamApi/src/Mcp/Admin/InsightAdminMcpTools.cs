@@ -16,10 +16,10 @@ namespace Ogham.Api.Mcp.Admin;
 [McpServerToolType]
 public sealed class InsightAdminMcpTools
 {
+    private readonly IInsightService _insightService;
     /// <summary>
     /// Used only for the per-tool permission checks through McpScopeGuard.
     /// </summary>
-    private readonly IInsightService _insightService;
     private readonly IHttpContextAccessor _http;
 
     public InsightAdminMcpTools(IInsightService insightService, IHttpContextAccessor http)

@@ -11,7 +11,7 @@ using Ogham.Domain.ValueObjects;
 namespace Ogham.Api.Mcp.Admin;
 
 /// <summary>
-/// Agent tools for administrators. Every method first checks the "admin" scope on the current HTTP
+/// MCP tools for administrators. Every method first checks the "admin" scope on the current HTTP
 /// request and returns that error string in place of a result, so the tool never throws on a
 /// missing scope.
 /// </summary>
@@ -133,19 +133,19 @@ public sealed class StatsImportExportMcpTools
             try
             {
                 var episodes = JsonSerializer.Deserialize<List<JsonElement>>(episodesJson) ?? [];
-                foreach (var ed in episodes)
+                foreach (var episodeElement in episodes)
                 {
                     // GetProperty throws on a missing key, so clientSystemName, situation,
                     // decisionChosenOption and decisionReasoning are required. Only an explicit
                     // JSON null falls back to the default.
-                    var clientSystemName = ed.GetProperty("clientSystemName").GetString() ?? "import";
-                    var situation = ed.GetProperty("situation").GetString() ?? "";
-                    var decisionChosenOption = ed.GetProperty("decisionChosenOption").GetString() ?? "";
-                    var decisionReasoning = ed.GetProperty("decisionReasoning").GetString() ?? "";
-                    var escalationTypeStr = ed.TryGetProperty("escalationType", out var et) ? et.GetString() ?? "autonomous" : "autonomous";
+                    var clientSystemName = episodeElement.GetProperty("clientSystemName").GetString() ?? "import";
+                    var situation = episodeElement.GetProperty("situation").GetString() ?? "";
+                    var decisionChosenOption = episodeElement.GetProperty("decisionChosenOption").GetString() ?? "";
+                    var decisionReasoning = episodeElement.GetProperty("decisionReasoning").GetString() ?? "";
+                    var escalationTypeStr = episodeElement.TryGetProperty("escalationType", out var et) ? et.GetString() ?? "autonomous" : "autonomous";
                     // Empty and null tag strings are dropped. A "tags" value that is not an array
                     // makes EnumerateArray throw and aborts the whole episode section.
-                    var tags = ed.TryGetProperty("tags", out var tg) ? tg.EnumerateArray().Select(t => t.GetString() ?? "").Where(t => !string.IsNullOrEmpty(t)).ToList() : new List<string>();
+                    var tags = episodeElement.TryGetProperty("tags", out var tg) ? tg.EnumerateArray().Select(t => t.GetString() ?? "").Where(t => !string.IsNullOrEmpty(t)).ToList() : new List<string>();
 
                     // An unknown escalation name quietly becomes Autonomous and does not fail the
                     // record.
@@ -173,23 +173,23 @@ public sealed class StatsImportExportMcpTools
         {
             try
             {
-                var insightsList = JsonSerializer.Deserialize<List<JsonElement>>(insightsJson) ?? [];
-                foreach (var id in insightsList)
+                var insightElements = JsonSerializer.Deserialize<List<JsonElement>>(insightsJson) ?? [];
+                foreach (var insightElement in insightElements)
                 {
                     // An unknown or missing category falls back to Operational.
-                    var categoryStr = id.TryGetProperty("category", out var cat) ? cat.GetString() ?? "operational" : "operational";
+                    var categoryStr = insightElement.TryGetProperty("category", out var cat) ? cat.GetString() ?? "operational" : "operational";
                     if (!Enum.TryParse<InsightCategory>(categoryStr, true, out var category))
                         category = InsightCategory.Operational;
 
-                    var tags = id.TryGetProperty("tags", out var tg) ? tg.EnumerateArray().Select(t => t.GetString() ?? "").Where(t => !string.IsNullOrEmpty(t)).ToList() : new List<string>();
+                    var tags = insightElement.TryGetProperty("tags", out var tg) ? tg.EnumerateArray().Select(t => t.GetString() ?? "").Where(t => !string.IsNullOrEmpty(t)).ToList() : new List<string>();
 
                     // Confidence defaults to 0.8 when it is absent. A non-numeric value makes
                     // GetSingle throw and aborts the insight section. The final "import" argument
                     // marks the source of the record.
                     await _insightService.CreateAsync(new CreateInsightCommand(
-                        category, id.GetProperty("situationPattern").GetString() ?? "",
-                        id.GetProperty("recommendation").GetString() ?? "",
-                        id.TryGetProperty("confidence", out var conf) ? conf.GetSingle() : 0.8f,
+                        category, insightElement.GetProperty("situationPattern").GetString() ?? "",
+                        insightElement.GetProperty("recommendation").GetString() ?? "",
+                        insightElement.TryGetProperty("confidence", out var conf) ? conf.GetSingle() : 0.8f,
                         tags,
                         "import"), ct);
                     insightCount++;

@@ -60,8 +60,8 @@ public sealed class QueryMcpTools
     {
         // The scope check runs before any parsing or querying. A denied caller gets the guard's
         // string back as the tool result instead of an exception.
-        var hardErr = McpScopeGuard.Require(_http, "insights:query");
-        if (hardErr is not null) return hardErr;
+        var scopeError = McpScopeGuard.Require(_http, "insights:query");
+        if (scopeError is not null) return scopeError;
 
         // A null tags string stays null. "a, ,b" gives ["a","b"], and ",," gives an empty list.
         var parsedTags = tags?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
@@ -84,8 +84,8 @@ public sealed class QueryMcpTools
         // missing claim or any other value leaves it on.
         if (fairUseClaim == "false") fairUseApplies = false;
 
-        var query = new QueryCommand(situation, clientSystemName, clientInstanceId, parsedTags, parsedCategory, parsedStatus, null, limit, minEffectiveScore, PatId: patId, FairUseApplies: fairUseApplies, SemanticSimilarityThreshold: semanticSimilarityThreshold);
-        var result = await _queryService.QueryAsync(query, ct);
+        var command = new QueryCommand(situation, clientSystemName, clientInstanceId, parsedTags, parsedCategory, parsedStatus, null, limit, minEffectiveScore, PatId: patId, FairUseApplies: fairUseApplies, SemanticSimilarityThreshold: semanticSimilarityThreshold);
+        var result = await _queryService.QueryAsync(command, ct);
         // Zero when nothing matched, so the normalization below never divides by zero. For final
         // scores 0.8 and 0.4, normalizedScore is 1.0 and 0.5.
         var maxFinalScore = result.Insights.Count > 0
@@ -166,8 +166,8 @@ public sealed class QueryMcpTools
             float? semanticSimilarityThreshold = null,
         CancellationToken ct = default)
     {
-        var hardErr = McpScopeGuard.Require(_http, "insights:query");
-        if (hardErr is not null) return hardErr;
+        var scopeError = McpScopeGuard.Require(_http, "insights:query");
+        if (scopeError is not null) return scopeError;
 
         var parsedTags = tags?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 
@@ -180,8 +180,8 @@ public sealed class QueryMcpTools
         var fairUseClaim = _http.HttpContext?.User?.FindFirst("fairuse_applies")?.Value;
         if (fairUseClaim == "false") fairUseApplies = false;
 
-        var query = new QueryEpisodesCommand(situation, clientSystemName, clientInstanceId, parsedTags, limit, minRelevance, PatId: patId, FairUseApplies: fairUseApplies, SemanticSimilarityThreshold: semanticSimilarityThreshold);
-        var result = await _queryService.QueryEpisodesAsync(query, ct);
+        var command = new QueryEpisodesCommand(situation, clientSystemName, clientInstanceId, parsedTags, limit, minRelevance, PatId: patId, FairUseApplies: fairUseApplies, SemanticSimilarityThreshold: semanticSimilarityThreshold);
+        var result = await _queryService.QueryEpisodesAsync(command, ct);
         // Zero when no episodes matched. This is the maximum used to normalize each episode's
         // relevance.
         var maxRelevance = result.Episodes.Count > 0 ? result.Episodes.Max(e => e.RelevanceScore) : 0;

@@ -49,13 +49,13 @@ public partial class EpisodesList : ComponentBase
     [Inject] private IDistillationService DistillSvc { get; set; } = default!;
     [Inject] private IEpisodeService EpisodeSvc { get; set; } = default!;
 
-    // Estados
+    // State
     private bool _loading = true;
     private bool _saving;
     private bool _canWrite;
     private bool _isAdmin;
 
-    // Datos
+    // Data
     private List<Episode> _items = [];
     private int _total;
     private int _page = 1;
@@ -65,15 +65,15 @@ public partial class EpisodesList : ComponentBase
     /// </summary>
     private int TotalPages => Math.Max(1, (int)Math.Ceiling(_total / (double)PageSize));
 
-    // Selección múltiple
+    // Multiple selection
     private HashSet<Episode> _selectedEpisodes = [];
 
-    // Filtros
+    // Filters
     private EpisodeQuality? _filterQuality = null;
     private EscalationType? _filterEscalation = null;
     private DistillationStatus? _filterDistillation = null;
 
-    // Dialog crear/editar
+    // Create/edit dialog
     private bool _showCreate;
     private bool _showEdit;
     private bool _showRedistill;
@@ -81,7 +81,7 @@ public partial class EpisodesList : ComponentBase
     private Episode? _editTarget;
     private EpisodeFormModel _form = new();
 
-    // Dialog eliminar
+    // Delete dialog
     private bool _showDelete;
     private Episode? _deleteTarget;
     private int _deleteLinkedCount;
@@ -170,7 +170,7 @@ public partial class EpisodesList : ComponentBase
         finally { _saving = false; }
     }
 
-    // ---------------- Crear ----------------
+    // ---------------- Create ----------------
     private void OpenCreate() { _form = new(); _showCreate = true; }
 
     private async Task SaveCreateAsync()
@@ -196,7 +196,7 @@ public partial class EpisodesList : ComponentBase
         finally { _saving = false; }
     }
 
-    // ---------------- Editar ----------------
+    // ---------------- Edit ----------------
     private void OpenEdit(Episode ep)
     {
         _editTarget = ep;
@@ -233,14 +233,13 @@ public partial class EpisodesList : ComponentBase
         finally { _saving = false; }
     }
 
-    // ---------------- Eliminar ----------------
-    private async Task OpenDelete(Episode ep)
+    // ---------------- Delete ----------------
+    private void OpenDelete(Episode ep)
     {
         _deleteTarget = ep;
         // The count comes from the Episode as loaded for the grid, not from a fresh query.
         _deleteLinkedCount = ep.EpisodeInsights.Count;
         _showDelete = true;
-        await Task.CompletedTask;
     }
 
     private async Task ConfirmDeleteAsync()
@@ -259,7 +258,7 @@ public partial class EpisodesList : ComponentBase
     }
 
     /// <summary>
-    /// Converte campos para cor.
+    /// Maps an episode quality to a colour.
     /// </summary>
     private static Color QualityColor(EpisodeQuality q) => q switch
     {
@@ -269,7 +268,7 @@ public partial class EpisodesList : ComponentBase
     };
 
     /// <summary>
-    /// Função de truncar string.
+    /// Cuts a string to at most max characters, with an ellipsis.
     /// </summary>
     private static string Truncate(string s, int max) =>
         s.Length > max ? s[..max] + "…" : s;

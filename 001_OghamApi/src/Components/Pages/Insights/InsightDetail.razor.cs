@@ -7,6 +7,7 @@ using Microsoft.Extensions.Localization;
 using MudBlazor;
 using Ogham.Application.Commands;
 using Ogham.Application.Interfaces;
+using Ogham.Application.Queries;
 using Ogham.Domain.Entities;
 using Ogham.Domain.Enums;
 
@@ -20,9 +21,6 @@ namespace Ogham.Api.Components.Pages.Insights;
 [Route("/ui/insights/{Id:guid}")]
 public class InsightDetail : ComponentBase
 {
-    private const string LinkOffIcon =
-        "<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M17 7h-4v1.9h4c1.71 0 3.1 1.39 3.1 3.1 0 1.43-.98 2.63-2.31 2.98l1.46 1.46C20.88 15.61 22 13.95 22 12c0-2.76-2.24-5-5-5zm-1 4h-2.19l2 2H16zM2 4.27l3.11 3.11C3.29 8.12 2 9.91 2 12c0 2.76 2.24 5 5 5h4v-1.9H7c-1.71 0-3.1-1.39-3.1-3.1 0-1.59 1.21-2.9 2.76-3.07L8.73 11H8v2h2.73L13 15.27V17h1.73l4.01 4L20 19.74 3.27 3 2 4.27z\"/><path d=\"M0 24V0\" fill=\"none\"/>";
-
     /// <summary>
     /// The guid route constraint means non-guid URLs never reach this component.
     /// </summary>
@@ -93,7 +91,7 @@ public class InsightDetail : ComponentBase
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        // The four branches below use distinct sequence numbers (1 to 4), so switching between
+        // The three branches below use distinct sequence numbers (1 to 4), so switching between
         // spinner, alert and content replaces the subtree instead of diffing unrelated components.
         AddComponent<PageTitle>(builder, 0, ("ChildContent", Text("Insight – Ogham")));
 
@@ -324,13 +322,13 @@ public class InsightDetail : ComponentBase
                 {
                     AddEpisodeTableHead(table, 0);
                     table.OpenElement(1, "tbody");
-                    foreach (var c in _episodes)
+                    foreach (var episode in _episodes)
                     {
-                        AddEpisodeRow(table, 2, c.ClientSystemName, Truncate(c.Situation, 70), c.CreatedAt.ToString("d"),
+                        AddEpisodeRow(table, 2, episode.ClientSystemName, Truncate(episode.Situation, 70), episode.CreatedAt.ToString("d"),
                             cell => AddComponent<MudIconButton>(cell, 0,
                                 ("Icon", Icons.Material.Filled.OpenInNew),
                                 ("Size", Size.Small),
-                                ("Href", $"/ui/episodes/{c.Id}")));
+                                ("Href", $"/ui/episodes/{episode.Id}")));
                     }
                     table.CloseElement();
                 })));
@@ -424,7 +422,7 @@ public class InsightDetail : ComponentBase
                     cell =>
                     {
                         AddComponent<MudIconButton>(cell, 0,
-                            ("Icon", LinkOffIcon),
+                            ("Icon", Icons.Material.Filled.LinkOff),
                             ("Size", Size.Small),
                             ("Color", Color.Warning),
                             ("Title", (string)L["Btn_Unlink"]),
@@ -712,11 +710,9 @@ public class InsightDetail : ComponentBase
         _epsSearched = true;
         try
         {
-            var filter = new Ogham.Application.Queries.EpisodeListFilter(
-                null, null, null, null,
-                null, null,
-                string.IsNullOrWhiteSpace(_epsSearch) ? null : _epsSearch.Trim(),
-                1, 50);
+            var filter = new EpisodeListFilter(
+                Search: string.IsNullOrWhiteSpace(_epsSearch) ? null : _epsSearch.Trim(),
+                PageSize: 50);
             var (items, _) = await EpisodeSvc.ListAsync(filter);
             _epsSearchResult = items;
         }
